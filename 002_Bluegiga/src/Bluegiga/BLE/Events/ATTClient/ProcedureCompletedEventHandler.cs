@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Events.ATTClient
+{
+    public delegate void ProcedureCompletedEventHandler(Object sender, ProcedureCompletedEventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Events.Attributes
+{
+    public delegate void UserReadRequestEventHandler(Object sender, UserReadRequestEventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Events.Connection
+{
+    public delegate void FeatureIndEventHandler(Object sender, FeatureIndEventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Events.Connection
+{
+    public delegate void RawRXEventHandler(Object sender, RawRXEventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.Attributes
+{
+    public delegate void ReadEventHandler(Object sender, ReadEventArgs e);
+}

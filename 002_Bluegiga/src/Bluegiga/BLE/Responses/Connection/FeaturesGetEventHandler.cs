@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.Connection
+{
+    public delegate void FeaturesGetEventHandler(Object sender, FeaturesGetEventArgs e);
+}

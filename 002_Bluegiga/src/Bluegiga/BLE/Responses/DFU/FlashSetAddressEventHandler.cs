@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.DFU
+{
+    public delegate void FlashSetAddressEventHandler(Object sender, FlashSetAddressEventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.Flash
+{
+    public delegate void WriteDataEventHandler(Object sender, WriteDataEventArgs e);
+}

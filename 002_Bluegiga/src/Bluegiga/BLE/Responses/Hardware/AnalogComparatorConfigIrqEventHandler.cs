@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.Hardware
+{
+    public delegate void AnalogComparatorConfigIrqEventHandler(Object sender, AnalogComparatorConfigIrqEventArgs e);
+}

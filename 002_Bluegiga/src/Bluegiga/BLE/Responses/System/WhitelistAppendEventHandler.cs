@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.System
+{
+    public delegate void WhitelistAppendEventHandler(Object sender, WhitelistAppendEventArgs e);
+}

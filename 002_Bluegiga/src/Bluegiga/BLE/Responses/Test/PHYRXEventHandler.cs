@@ -1,0 +1,6 @@
+using System;
+
+namespace Bluegiga.BLE.Responses.Test
+{
+    public delegate void PHYRXEventHandler(Object sender, PHYRXEventArgs e);
+}

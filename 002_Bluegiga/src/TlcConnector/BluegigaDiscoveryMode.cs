@@ -1,0 +1,8 @@
+namespace TlcConnector
+{
+    public enum BluegigaDiscoveryMode
+    {
+        Passive = 0,
+        Active = 1
+    }
+}
