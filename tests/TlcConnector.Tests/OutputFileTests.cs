@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace TlcConnector.Tests
+{
+    public class OutputFileTests
+    {
+        private static int Run(params string[] args)
+        {
+            var main = Assembly.Load("TlcConnector.OutputFile").GetType("TlcConnector.OutputFile.Program").GetMethod("Main");
+            return (int)main.Invoke(null, new object[] { args });
+        }
+
+        [Fact]
+        public void AppendsArgumentsToFileInNewFolder()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "sub", "measures.csv");
+
+            Assert.Equal(0, Run(file, "1.234;01/02/2026", "name\r\n"));
+            Assert.Equal(0, Run(file, "5.678"));
+
+            Assert.Equal("1.234;01/02/2026 name\r\n5.678", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void ExitCodesTellWhatFailed()
+        {
+            Assert.Equal(1, Run());
+            Assert.Equal(2, Run(Path.Combine(Path.GetTempPath(), "unused.csv")));
+            Assert.Equal(-1, Run(Path.GetTempPath(), "text"));
+        }
+    }
+}
