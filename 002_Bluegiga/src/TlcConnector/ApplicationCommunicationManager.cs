@@ -106,10 +106,10 @@ namespace TlcConnector
         /// </summary>
         public IEnumerable<ApplicationCommunication> AvailableApplicationCommunications => ApplicationCommunications.Where(ac => ac.Available);
 
-        [ConceptAutoCreate]
+        [ConceptAutoCreate, ConceptSerialized]
         public ConceptDynamicList<ApplicationCommunication> ApplicationCommunications { get; set; }
 
-        [ConceptAutoCreate]
+        [ConceptAutoCreate, ConceptSerialized]
         public ConceptSingleLink<ApplicationCommunication> ApplicationCommunicationActiveOutput { get; set; }
 
         public bool ActiveApplicationCommunicationIsChanging { get; protected set; }

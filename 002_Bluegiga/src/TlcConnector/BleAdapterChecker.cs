@@ -26,7 +26,7 @@ namespace TlcConnector
 
             // When the process bitness differs from the OS, radio availability is checked by
             // starting an advertisement watcher instead of querying the radios.
-            if (Environment.Is64BitOperatingSystem != Environment.Is64BitProcess)
+            if (System.Environment.Is64BitOperatingSystem != System.Environment.Is64BitProcess)
             {
 
                 var watcher = new BluetoothLEAdvertisementWatcher();

@@ -211,6 +211,7 @@ namespace TlcConnector
 
 				Logger.Trace($"{LogPrefix} Opening Bluegiga dongle");
 				_serialPort.Open();
+				SerialPortDataReceivedWatcher.Watch(_serialPort);
 				Logger.Trace($"{LogPrefix} Bluegiga dongle has been connected");
 
 				// Init the BLE library with default options

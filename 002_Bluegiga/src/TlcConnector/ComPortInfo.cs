@@ -21,7 +21,7 @@ namespace TlcConnector
 
             ConnectionOptions options = ProcessConnection.ProcessConnectionOptions();
             // Queries WMI on the local machine through the root\CIMV2 namespace.
-            ManagementScope connectionScope = ProcessConnection.ConnectionScope(Environment.MachineName, options, "\\root\\CIMV2");
+            ManagementScope connectionScope = ProcessConnection.ConnectionScope(System.Environment.MachineName, options, "\\root\\CIMV2");
 
             var query = new ObjectQuery(
                 @"SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");

@@ -32,7 +32,7 @@ namespace TlcConnector
                 {
                     case TlcConnectorApi.InstrumentUnit.Millimeter:
                         return "mm";
-                    case TlcConnectorApi.InstrumentUnit.Inch:
+                    case TlcConnectorApi.InstrumentUnit.Inches:
                         return "in";
                     default:
                         // Any unit other than millimetre or inch throws, which fails the whole

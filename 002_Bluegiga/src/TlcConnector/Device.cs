@@ -468,6 +468,19 @@ namespace TlcConnector
                 }
             });
         }
+
+        /// <summary>
+        ///     The link is closed (online: on request) or lost; the instrument cannot be reached until the device
+        ///     connects again, which then identifies it anew.
+        /// </summary>
+        protected void OnDisconnected(bool online)
+        {
+            Logger.Info($"{LogPrefix} Link {(online ? "closed" : "lost")}");
+            if (Instrument != null)
+            {
+                Instrument.IsConnected = false;
+            }
+        }
     }
 
     public abstract class DeviceBle : Device, IDeviceBle

@@ -78,7 +78,7 @@ namespace TlcConnector
                 var ble = new BleAdvertisement
                 {
                     Address = BitConverter.ToUInt64(tmpTab,0),
-                    AddressType = (AddressType)e.address_type,
+                    AddressType = (byte)e.address_type,
                     ManufacturerId =(manufacturerId.Length >0 ? BitConverter.ToUInt16(manufacturerId,0) : (ushort)0),
                     ManufacturerData = deviceNameTemp,
                     Rssi = e.rssi,

@@ -169,6 +169,7 @@ public class DeviceUsb : Device, IDeviceUsb {
                     Handshake = Handshake.None,
                     RtsEnable = true };
             _comPort.Open();
+            SerialPortDataReceivedWatcher.Watch(_comPort);
             // Discards bytes buffered before the connection so that stale data is not taken as a
             // response.
             _comPort.ReadExisting();

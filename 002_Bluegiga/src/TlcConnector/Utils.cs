@@ -151,9 +151,9 @@ namespace TlcConnector
         {
             Logger.Fatal("A fatal error occured, application will exit.");
             // In an interactive session the error is only logged and execution continues.
-            if (!Environment.UserInteractive)
+            if (!System.Environment.UserInteractive)
             {
-                Environment.Exit(-1);
+                System.Environment.Exit(-1);
             }
         }
 

@@ -7,6 +7,8 @@ using System.Management;
 using System.Security.Principal;
 using TlcConnectorApi;
 using System.IO.Ports;
+using Parity = System.IO.Ports.Parity;
+using StopBits = System.IO.Ports.StopBits;
 
 namespace TlcConnector
 {
@@ -57,6 +59,7 @@ namespace TlcConnector
             // event.
             _serialCom.DataReceived += ApplicationDataReceived;
             _serialCom.Open();
+            SerialPortDataReceivedWatcher.Watch(_serialCom);
             Logger.Debug($"Virtual serial port {_remotePortName} <=> {_privatePortName} has been created");
         }
 

@@ -68,7 +68,7 @@ namespace Eltima.VirtualSerialPort.Control
     {
 
         /// <summary>
-        /// AsAny lets the StringBuilder arguments pass as ANSI strings.
+        /// AsAny lets the string arguments pass as ANSI strings (a StringBuilder there crashes Mono).
         /// </summary>
         [DllImport("vspdctl.dll", EntryPoint = "CreatePair",
             CharSet = CharSet.Ansi,
@@ -126,9 +126,7 @@ namespace Eltima.VirtualSerialPort.Control
 
         public bool CreatePair(string Port1, string Port2)
         {
-            StringBuilder sb_Port1 = new StringBuilder(Port1);
-            StringBuilder sb_Port2 = new StringBuilder(Port2);
-            bool status = _CreatePair(sb_Port1, sb_Port2);
+            bool status = _CreatePair(Port1, Port2);
             int res = Marshal.GetLastWin32Error();
             // Waits 500 ms after every create, whatever the result, so each call takes at least
             // that long.
