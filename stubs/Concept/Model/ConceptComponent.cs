@@ -24,7 +24,12 @@ namespace Concept.Model
             XElement rootNode;
             try
             {
-                XDocument document = XDocument.Load(path);
+                XDocument document;
+                // Texts read from instruments may hold control characters, written as character references.
+                using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { CheckCharacters = false }))
+                {
+                    document = XDocument.Load(reader);
+                }
                 rootNode = document.Root?.Element(ConceptXml.ElementNode);
                 if (document.Root?.Name.LocalName != ConceptXml.DocumentNode || rootNode == null)
                 {
@@ -69,7 +74,10 @@ namespace Concept.Model
             }
             // Written beside the target first, so a failed write leaves the previous file whole.
             string temporaryPath = path + ".tmp";
-            document.Save(temporaryPath);
+            using (XmlWriter writer = XmlWriter.Create(temporaryPath, new XmlWriterSettings { CheckCharacters = false, Indent = true }))
+            {
+                document.Save(writer);
+            }
             File.Copy(temporaryPath, path, true);
             File.Delete(temporaryPath);
         }
