@@ -172,7 +172,7 @@ public class DeviceUsb : Device, IDeviceUsb {
             SerialPortDataReceivedWatcher.Watch(_comPort);
             // Discards bytes buffered before the connection so that stale data is not taken as a
             // response.
-            _comPort.ReadExisting();
+            _comPort.DiscardInBuffer();
             _comPort.DataReceived += ComPortOnDataReceived;
             _comPort.ErrorReceived += ComPortOnErrorReceived;
             IsConnected = true;

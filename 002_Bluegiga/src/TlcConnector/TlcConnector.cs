@@ -113,7 +113,8 @@ namespace TlcConnector
             {
                 applicationCommunication.AddDevice(device);
             }
-            device.Connect();
+            // Device.Connect would lose a failure on the thread pool, where it ends the process.
+            Task.Run(() => device.ConnectAsync()).ContinueWith(task => Logger.Warn($"{LogPrefix} Could not connect device {device.Label} : {task.Exception.GetBaseException().Message}"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public void Uninstall(Device device)
