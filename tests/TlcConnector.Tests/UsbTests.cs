@@ -1,0 +1,188 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using TlcConnectorApi;
+using Xunit;
+
+namespace TlcConnector.Tests
+{
+    /// <summary>
+    /// A TLC gauge on a USB serial cable: the gauge stand-in on a pseudo-terminal, its port a COMn
+    /// link, its WMI row with the cable's USB ids.
+    /// </summary>
+    public class UsbTests
+    {
+        private sealed class UsbGauge : IDisposable
+        {
+            private readonly TestMachine _machine;
+            private Process _socat;
+
+            public UsbGauge(TestMachine machine, string port, params string[] gaugeLines)
+            {
+                _machine = machine;
+                Port = port;
+                File = machine.WriteFile("gauges/" + port, new[] { "Serial=7U0007", "Reference=00530427", "Value=12.345" }.Concat(gaugeLines).ToArray());
+                Plug();
+            }
+
+            public string Port { get; }
+
+            public string File { get; }
+
+            public void Set(params string[] lines)
+            {
+                var values = System.IO.File.ReadAllLines(File).Where(l => !lines.Any(n => l.StartsWith(n.Split('=')[0] + "="))).Concat(lines);
+                System.IO.File.WriteAllLines(File + ".tmp", values);
+                System.IO.File.Copy(File + ".tmp", File, true);
+            }
+
+            public void Plug()
+            {
+                string gauge = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TlcUsbGauge.exe");
+                _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Port} \"EXEC:mono {gauge} {File}\"") { UseShellExecute = false, WorkingDirectory = _machine.Folder });
+                TestMachine.WaitFor(() => System.IO.File.Exists(Path.Combine(_machine.Folder, Port)), what: Port);
+                _machine.WriteFile("wmi/Win32_PnPEntity/" + Port, $"Caption=USB Serial Port ({Port})", $"DeviceID=USB\\VID_0403&PID_6001\\TLC{Port}", "Manufacturer=FTDI", "ConfigManagerErrorCode=0");
+            }
+
+            public void Unplug()
+            {
+                _machine.RemoveFile("wmi/Win32_PnPEntity/" + Port);
+                Dispose();
+            }
+
+            public void Dispose()
+            {
+                if (!_socat.HasExited)
+                {
+                    _socat.Kill();
+                }
+                _socat.WaitForExit();
+            }
+        }
+
+        private static InstrumentTlc WaitForInstrument(TlcConnectorApplication application)
+        {
+            TestMachine.WaitFor(() => application.TlcConnector.Instruments.Any(), what: "the USB instrument");
+            return application.TlcConnector.Instruments.Single();
+        }
+
+        [Fact]
+        public void PluggedGaugeIsDetectedInstalledAndIdentified()
+        {
+            using (var machine = new TestMachine())
+            using (new UsbGauge(machine, "COM7"))
+            {
+                var application = new TlcConnectorApplication(new string[0]);
+                application.Start();
+                try
+                {
+                    var instrument = WaitForInstrument(application);
+                    Assert.Equal("USB COM7", instrument.Device.Label);
+                    Assert.Equal("7U0007", instrument.SerialNumber);
+                    Assert.Equal("CALIPER", instrument.Family);
+                    Assert.Equal("CALIPER IP67 150", instrument.Label);
+                    // The value is read once the instrument is attached.
+                    TestMachine.WaitFor(() => instrument.Value == 12.345, what: "the first value");
+                }
+                finally
+                {
+                    application.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void ValuesOnRequestAndSentUnaskedReachTheCsvFile()
+        {
+            using (var machine = new TestMachine())
+            using (var gauge = new UsbGauge(machine, "COM7"))
+            {
+                var application = new TlcConnectorApplication(new string[0]);
+                application.Start();
+                try
+                {
+                    var instrument = WaitForInstrument(application);
+                    var manager = application.TlcConnector.ApplicationCommunicationManager;
+                    manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac is ApplicationCommunicationCsv);
+                    TestMachine.WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference is ApplicationCommunicationCsv && !manager.ActiveApplicationCommunicationIsChanging);
+                    var csv = (ApplicationCommunicationCsv)manager.ApplicationCommunicationActiveOutput.Reference;
+                    csv.FilePath = Path.Combine(machine.Folder, "measures.csv");
+
+                    instrument.RefreshInstrumentValue();
+                    TestMachine.WaitFor(() => File.Exists(csv.FilePath), what: "the value asked for");
+                    gauge.Set("Value=7.500", "Press=1");
+                    TestMachine.WaitFor(() => File.ReadAllLines(csv.FilePath).Length == 2, what: "the value sent unasked");
+
+                    var values = File.ReadAllLines(csv.FilePath).Select(l => l.Split(';')[0]).ToArray();
+                    Assert.Equal(new[] { "12.345", "7.500" }, values);
+                }
+                finally
+                {
+                    application.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void UnpluggedGaugeIsUninstalledAndPluggedAgainKeepsItsSettings()
+        {
+            using (var machine = new TestMachine())
+            using (var gauge = new UsbGauge(machine, "COM7"))
+            {
+                var application = new TlcConnectorApplication(new string[0]);
+                application.Start();
+                try
+                {
+                    var instrument = WaitForInstrument(application);
+                    instrument.PresetEnabled = true;
+                    instrument.Preset(2);
+
+                    gauge.Unplug();
+                    TestMachine.WaitFor(() => !application.TlcConnector.Devices.Any(), what: "the uninstall");
+                    Assert.Same(instrument, application.TlcConnector.DisconnectedInstruments.Single());
+
+                    gauge.Plug();
+                    Assert.Same(instrument, WaitForInstrument(application));
+                    Assert.Empty(application.TlcConnector.DisconnectedInstruments);
+                    Assert.Equal(2, instrument.Value);
+                }
+                finally
+                {
+                    application.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void ErrorAnswersAreKeptAndSilenceRemovesTheInstrument()
+        {
+            using (var machine = new TestMachine())
+            using (var gauge = new UsbGauge(machine, "COM7"))
+            {
+                var application = new TlcConnectorApplication(new string[0]);
+                application.Start();
+                try
+                {
+                    var instrument = WaitForInstrument(application);
+                    var device = instrument.Device;
+
+                    gauge.Set("Mode=error");
+                    var error = Assert.Throws<InstrumentCommunicationProtocolException>(() => instrument.RefreshInstrumentValue());
+                    Assert.Equal("ERR5", error.Error);
+                    Assert.Equal("ERR5", instrument.TlcError);
+                    Assert.Same(instrument, device.Instrument);
+
+                    gauge.Set("Mode=silent");
+                    Assert.Throws<InstrumentCommunicationTimeoutException>(() => instrument.RefreshInstrumentValue());
+                    Assert.False(device.HasInstrument);
+                    Assert.Contains(instrument, application.TlcConnector.DisconnectedInstruments);
+                }
+                finally
+                {
+                    application.Stop();
+                }
+            }
+        }
+    }
+}
