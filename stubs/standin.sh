@@ -10,6 +10,9 @@
 #   stubs/standin.sh usb-unplug COMn                unplug it (WMI row and port gone)
 #   stubs/standin.sh set GAUGE Key=Value...         change a gauge file (GAUGE: gauges/COM7, ...)
 #   stubs/standin.sh press GAUGE                    the gauge sends its value unasked
+#   stubs/standin.sh pedal-plug | pedal-unplug      the HID foot switch (start --pedal plugs it)
+#   stubs/standin.sh pedal-press                    one press and release of the pedal
+#   stubs/standin.sh pedal-report HEX...            one raw report, e.g. 03 00 00 00 (pressed)
 #
 # The run folder is $TLC_RUN (default ./run): the service's working folder, where the COMn links
 # appear. The stand-in machine folder is $TLC_STANDIN (default <run folder>/standin).
@@ -63,6 +66,11 @@ usb_plug() {
     Manufacturer=FTDI ConfigManagerErrorCode=0
 }
 
+pedal_plug() {
+  set_keys "$TLC_STANDIN/hid/pedal/device" VendorId=0x05F3 ProductId=0x00FF "Connected=$1"
+  touch "$TLC_STANDIN/hid/pedal/reports"
+}
+
 usb_unplug() {
   rm -f "$TLC_STANDIN/wmi/Win32_PnPEntity/$1"
   if [ -f "$RUN/$1.pid" ]; then
@@ -76,6 +84,7 @@ start() {
   while [ $# -gt 0 ]; do
     case $1 in
       --usb) usb=$2; shift 2 ;;
+      --pedal) pedal_plug 1; shift ;;
       *) break ;;
     esac
   done
@@ -93,6 +102,10 @@ case $command in
   usb-plug) usb_plug "$@" ;;
   usb-unplug) usb_unplug "$@" ;;
   set) gauge=$TLC_STANDIN/$1; shift; set_keys "$gauge" "$@" ;;
+  pedal-plug) pedal_plug 1 ;;
+  pedal-unplug) pedal_plug 0 ;;
+  pedal-press) printf '03 00 00 00\n00 00 00 00\n' >> "$TLC_STANDIN/hid/pedal/reports" ;;
+  pedal-report) echo "$*" >> "$TLC_STANDIN/hid/pedal/reports" ;;
   press) gauge=$TLC_STANDIN/$1; set_keys "$gauge" "Press=$(( $(sed -n 's/^Press=//p' "$gauge" | head -1 || echo 0) + 1 ))" ;;
-  *) sed -n '2,18p' "$0"; exit 1 ;;
+  *) sed -n '2,21p' "$0"; exit 1 ;;
 esac

@@ -21,6 +21,11 @@ namespace TlcConnector
             Tuple.Create("2458", "0001")
         };
 
+        /// <summary>HID foot switch (pedal) whose press reads every instrument's value.</summary>
+        public const int FootSwitchVendorId = 0x05F3;
+
+        public static readonly int[] FootSwitchProductIds = { 0x00FF };
+
         /// <summary>Manufacturer of the virtual serial ports the service makes itself; those are never instruments.</summary>
         public const string VirtualPortManufacturer = "ELTIMA";
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Concept.Model;
+using HidLibrary;
 using NLog;
 using TlcConnectorApi;
 
@@ -15,6 +16,8 @@ namespace TlcConnector
     public class TlcConnector : DallavelComponent, ITlcConnector
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        private readonly List<FootSwitch> _footSwitches = new List<FootSwitch>();
 
         public TlcConnector()
         {
@@ -63,6 +66,12 @@ namespace TlcConnector
             DeviceDetectorManager.StartDetectors();
             ApplicationCommunicationManager.Start();
             InstrumentsConnector.Start();
+            foreach (HidDevice pedal in HidDevices.Enumerate(Configuration.FootSwitchVendorId, Configuration.FootSwitchProductIds))
+            {
+                var footSwitch = new FootSwitch(pedal);
+                footSwitch.Pressed += OnFootSwitchPressed;
+                _footSwitches.Add(footSwitch);
+            }
             IsRunning = true;
             Logger.Info($"{LogPrefix} Started");
         }
@@ -70,6 +79,13 @@ namespace TlcConnector
         public void Stop()
         {
             IsRunning = false;
+            foreach (FootSwitch footSwitch in _footSwitches)
+            {
+                footSwitch.Pressed -= OnFootSwitchPressed;
+                footSwitch.Terminate();
+                footSwitch.Dispose();
+            }
+            _footSwitches.Clear();
             InstrumentsConnector.Stop();
             DeviceDetectorManager.StopDetectors();
             DeviceDetectorManager.Stop();
@@ -179,6 +195,14 @@ namespace TlcConnector
                 }
                 Devices.Move(device, Math.Max(0, Math.Min(index, Devices.Count - 1)));
             }
+        }
+
+        /// <summary>
+        /// A pedal press reads every instrument's value, as the viewer's refresh-all does.
+        /// </summary>
+        private void OnFootSwitchPressed(object sender, EventArgs e)
+        {
+            Task.Run(() => RefreshInstrumentsValue());
         }
 
         private void OnInstrumentConnected(InstrumentTlc instrument)
