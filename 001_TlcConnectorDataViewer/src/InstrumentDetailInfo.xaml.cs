@@ -27,7 +27,7 @@ namespace TlcConnector.DataViewer
             dynamic device = DataContext;
             if (device.IsConnected)
             {
-                if (device is TlcConnectorApi.IDeviceBle && device.HasRssi())
+                if (device.TypeModelFullName == typeof(TlcConnectorApi.IDeviceBle).FullName && device.HasRssi())
                     // only for refresh in background, not to wait for it
                     System.Threading.Tasks.Task.Run(() => device.RefreshRssi());
                 if (device.HasInstrument && device.Instrument?.IsConnected)

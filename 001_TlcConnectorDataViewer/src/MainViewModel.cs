@@ -257,7 +257,7 @@ namespace TlcConnector.DataViewer
         private void DeleteSelectedInstrument()
         {
             // With no device selected this is a dynamic call on null, which throws.
-            Root.UninstallInstrument(SelectedDevice.SerialNumber);
+            Root.UninstallInstrument(SelectedDevice.Instrument.SerialNumber);
         }
 
         #region Events

@@ -33,9 +33,9 @@ namespace TlcConnector.DataViewer
                 {
                     // The localized IntlText object is returned, not a string, so the binding
                     // target gets its text from IntlText.
-                    case InstrumentUnit.mm:
+                    case InstrumentUnit.Millimeter:
                         return MillimeterValue;
-                    case InstrumentUnit.inch:
+                    case InstrumentUnit.Inches:
                         return InchValue;
                     default:
                         break;
