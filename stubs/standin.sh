@@ -2,13 +2,19 @@
 # Stand-in machine for the TLC Connector on Linux (not part of the product): lays out the stand-in
 # machine folder, plugs simulated devices in and out, and starts the service under Mono.
 #
-#   stubs/standin.sh start [--usb N] [service arguments, e.g. --simulated]
-#                                   Windows 10 row, N USB gauges on COM7.., then the service in the
+#   stubs/standin.sh start [--usb N] [--ble N] [--radio on|off] [--build B] [service arguments, e.g. --simulated]
+#                                   Windows 10 row (build B, default 19045), N USB gauges on COM7..,
+#                                   N advertising BLE gauges ble/BLE1.. and a Bluetooth radio (on
+#                                   with --ble unless --radio off), then the service in the
 #                                   foreground (Ctrl+C or end of input stops it and saves settings)
 #   stubs/standin.sh usb-plug COMn [Key=Value...]   plug a USB gauge in (gauge file keys: see
 #                                   stubs/devices/TlcGauge.cs)
 #   stubs/standin.sh usb-unplug COMn                unplug it (WMI row and port gone)
-#   stubs/standin.sh set GAUGE Key=Value...         change a gauge file (GAUGE: gauges/COM7, ...)
+#   stubs/standin.sh radio on|off                   switch the Bluetooth radio on or off
+#   stubs/standin.sh ble-gauge NAME [Key=Value...]  add or change the BLE gauge ble/NAME (BLE keys,
+#                                   e.g. Advertising=0, Link=0, BatteryPercent=40: see
+#                                   stubs/Windows/StandInFolder.cs)
+#   stubs/standin.sh set GAUGE Key=Value...         change a gauge file (GAUGE: gauges/COM7, ble/BLE1, ...)
 #   stubs/standin.sh press GAUGE                    the gauge sends its value unasked
 #
 # The run folder is $TLC_RUN (default ./run): the service's working folder, where the COMn links
@@ -31,16 +37,17 @@ row() {
   printf '%s\n' "$@" > "$file.tmp" && mv "$file.tmp" "$file"
 }
 
-# set_keys FILE KEY=VALUE... : changes or adds Property=Value lines
+# set_keys FILE KEY=VALUE... : changes or adds Property=Value lines (written beside the folders the
+# stand-ins list, so no half-written file shows up there)
 set_keys() {
-  local file=$1 kv
+  local file=$1 tmp=$TLC_STANDIN/.set_keys.$$ kv
   shift
   mkdir -p "$(dirname "$file")"
   touch "$file"
   for kv in "$@"; do
-    grep -v "^${kv%%=*}=" "$file" > "$file.tmp" || true
-    echo "$kv" >> "$file.tmp"
-    mv "$file.tmp" "$file"
+    grep -v "^${kv%%=*}=" "$file" > "$tmp" || true
+    echo "$kv" >> "$tmp"
+    mv "$tmp" "$file"
   done
 }
 
@@ -71,17 +78,44 @@ usb_unplug() {
   fi
 }
 
+radio() {
+  case ${1:-} in
+    on) set_keys "$TLC_STANDIN/bluetooth/radio" State=On ;;
+    off) set_keys "$TLC_STANDIN/bluetooth/radio" State=Off ;;
+    *) echo "radio on|off" >&2; return 1 ;;
+  esac
+}
+
+# ble_gauge NAME [KEY=VALUE...] : a new gauge advertises with its own address; keys change it
+ble_gauge() {
+  local name=$1 gauge=$TLC_STANDIN/ble/$1 n
+  shift
+  if [ ! -f "$gauge" ]; then
+    mkdir -p "$TLC_STANDIN/ble"
+    n=$(( $(ls "$TLC_STANDIN/ble" | wc -l) + 1 ))
+    printf '%s\n' "Address=$(printf 'C0:FF:EE:00:00:%02X' "$n")" Name=TLC-BLE Advertising=1 Link=1 Rssi=-60 \
+      BatteryPercent=100 "Serial=7B$(printf '%06d' "$n")" Reference=00530427 Value=12.345 Unit=mm Battery=1 \
+      > "$TLC_STANDIN/.$name.tmp" && mv "$TLC_STANDIN/.$name.tmp" "$gauge"
+  fi
+  [ $# -eq 0 ] || set_keys "$gauge" "$@"
+}
+
 start() {
-  local usb=0
+  local usb=0 ble=0 state= build=19045
   while [ $# -gt 0 ]; do
     case $1 in
       --usb) usb=$2; shift 2 ;;
+      --ble) ble=$2; state=${state:-on}; shift 2 ;;
+      --radio) state=$2; shift 2 ;;
+      --build) build=$2; shift 2 ;;
       *) break ;;
     esac
   done
-  row Win32_OperatingSystem os BuildNumber=19045 "Caption=Microsoft Windows 10 Pro"
+  row Win32_OperatingSystem os "BuildNumber=$build" "Caption=Microsoft Windows 10 Pro"
   trap 'for p in "$RUN"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; rm -f "$p"; done' EXIT
   for ((i = 0; i < usb; i++)); do usb_plug "COM$((7 + i))"; done
+  [ -n "$state" ] && radio "$state"
+  for ((i = 1; i <= ble; i++)); do ble_gauge "BLE$i"; done
   cd "$RUN"
   LD_PRELOAD=$BIN/libserialshim.so MONO_IOMAP=all mono "$BIN/TlcConnector.exe" "$@"
 }
@@ -92,7 +126,9 @@ case $command in
   start) start "$@" ;;
   usb-plug) usb_plug "$@" ;;
   usb-unplug) usb_unplug "$@" ;;
+  radio) radio "$@" ;;
+  ble-gauge) ble_gauge "$@" ;;
   set) gauge=$TLC_STANDIN/$1; shift; set_keys "$gauge" "$@" ;;
   press) gauge=$TLC_STANDIN/$1; set_keys "$gauge" "Press=$(( $(sed -n 's/^Press=//p' "$gauge" | head -1 || echo 0) + 1 ))" ;;
-  *) sed -n '2,18p' "$0"; exit 1 ;;
+  *) sed -n '2,22p' "$0"; exit 1 ;;
 esac

@@ -220,10 +220,10 @@ namespace TlcConnector
 
             if (status != GattCommunicationStatus.Success)
             {
+                // This method is async void: an exception thrown here would end the process, so the
+                // failure is only logged; the reply read that follows ends with
+                // DeviceNotConnectedException once the link is seen down, or with a timeout.
                 Logger.Error($"{LogPrefix} Error writing BLE device. Command '{command}'. Device not reachable.");
-                // This method is async void, so the exception is not returned to the caller as a
-                // task. It is raised on the synchronization context that is current at that point.
-                throw new TlcConnectorApi.DeviceNotConnectedException();
             }
         }
 
