@@ -92,7 +92,8 @@ ble_gauge() {
   shift
   if [ ! -f "$gauge" ]; then
     mkdir -p "$TLC_STANDIN/ble"
-    n=$(( $(ls "$TLC_STANDIN/ble" | wc -l) + 1 ))
+    n=1
+    while grep -qx "Address=$(printf 'C0:FF:EE:00:00:%02X' "$n")" "$TLC_STANDIN"/ble/* 2>/dev/null; do n=$((n + 1)); done
     printf '%s\n' "Address=$(printf 'C0:FF:EE:00:00:%02X' "$n")" Name=TLC-BLE Advertising=1 Link=1 Rssi=-60 \
       BatteryPercent=100 "Serial=7B$(printf '%06d' "$n")" Reference=00530427 Value=12.345 Unit=mm Battery=1 \
       > "$TLC_STANDIN/.$name.tmp" && mv "$TLC_STANDIN/.$name.tmp" "$gauge"

@@ -101,14 +101,15 @@ namespace TlcConnector.Tests
             {
                 // A dongle port that opens but never answers is enough to be taken for a dongle.
                 var port = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM12 pty,raw,echo=0") { UseShellExecute = false, WorkingDirectory = machine.Folder });
-                TestMachine.WaitFor(() => File.Exists(Path.Combine(machine.Folder, "COM12")), what: "COM12");
-                machine.WriteFile("wmi/Win32_PnPEntity/dongle", "Caption=Low Energy Dongle (COM12)", "DeviceID=USB\\VID_2458&PID_0001\\1", "Manufacturer=Bluegiga", "ConfigManagerErrorCode=0");
                 var log = new MemoryTarget { Name = "dongle", Layout = "${message}" };
                 LogManager.Configuration.AddRuleForAllLevels(log);
                 LogManager.ReconfigExistingLoggers();
-                var application = StartWithRadioOn(machine);
+                TlcConnectorApplication application = null;
                 try
                 {
+                    TestMachine.WaitFor(() => File.Exists(Path.Combine(machine.Folder, "COM12")), what: "COM12");
+                    machine.WriteFile("wmi/Win32_PnPEntity/dongle", "Caption=Low Energy Dongle (COM12)", "DeviceID=USB\\VID_2458&PID_0001\\1", "Manufacturer=Bluegiga", "ConfigManagerErrorCode=0");
+                    application = StartWithRadioOn(machine);
                     // The dongle's set-up ends when it finds that the dongle does not answer.
                     TestMachine.WaitFor(() => log.Logs.Any(l => l.Contains("Could not initialize Bluegiga")), 20000, "the dongle set-up");
                     var manager = application.TlcConnector.DeviceDetectorManager;
@@ -122,7 +123,7 @@ namespace TlcConnector.Tests
                 finally
                 {
                     LogManager.Configuration.RemoveTarget(log.Name);
-                    application.Stop();
+                    application?.Stop();
                     port.Kill();
                     port.WaitForExit();
                 }
