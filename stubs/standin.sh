@@ -2,13 +2,19 @@
 # Stand-in machine for the TLC Connector on Linux (not part of the product): lays out the stand-in
 # machine folder, plugs simulated devices in and out, and starts the service under Mono.
 #
-#   stubs/standin.sh start [--usb N] [service arguments, e.g. --simulated]
-#                                   Windows 10 row, N USB gauges on COM7.., then the service in the
-#                                   foreground (Ctrl+C or end of input stops it and saves settings)
+#   stubs/standin.sh start [--usb N] [--dongle] [--ble N] [service arguments, e.g. --simulated]
+#                                   Windows 10 row, N USB gauges on COM7.., a BLED112 dongle on COM3,
+#                                   N BLE gauges ble/gauge1.., then the service in the foreground
+#                                   (Ctrl+C or end of input stops it and saves settings)
 #   stubs/standin.sh usb-plug COMn [Key=Value...]   plug a USB gauge in (gauge file keys: see
 #                                   stubs/devices/TlcGauge.cs)
 #   stubs/standin.sh usb-unplug COMn                unplug it (WMI row and port gone)
-#   stubs/standin.sh set GAUGE Key=Value...         change a gauge file (GAUGE: gauges/COM7, ...)
+#   stubs/standin.sh dongle-plug COMn               plug a Bluegiga BLED112 dongle in
+#   stubs/standin.sh dongle-unplug COMn             unplug it
+#   stubs/standin.sh ble-gauge NAME [Key=Value...]  add or change the BLE gauge ble/NAME (keys: see
+#                                   stubs/Windows/StandInFolder.cs and stubs/devices/TlcGauge.cs)
+#   stubs/standin.sh set GAUGE Key=Value...         change a gauge file (GAUGE: gauges/COM7,
+#                                   ble/gauge1, ...; e.g. ble/gauge1 Link=0 drops its link)
 #   stubs/standin.sh press GAUGE                    the gauge sends its value unasked
 #
 # The run folder is $TLC_RUN (default ./run): the service's working folder, where the COMn links
@@ -71,17 +77,45 @@ usb_unplug() {
   fi
 }
 
+# The BLED112 program reaches the gauges of $TLC_STANDIN/ble, which socat passes on to it.
+dongle_plug() {
+  local port=$1
+  socat pty,raw,echo=0,link="$RUN/$port" EXEC:"mono $DEVICES/Bled112/bin/Debug/net48/Bled112.exe" &
+  echo $! > "$RUN/$port.pid"
+  wait_link "$RUN/$port"
+  row Win32_PnPEntity "$port" "Caption=Bluegiga Bluetooth Low Energy ($port)" "DeviceID=USB\\VID_2458&PID_0001\\1" \
+    Manufacturer=Bluegiga ConfigManagerErrorCode=0
+}
+
+# ble_gauge NAME KEY=VALUE... : a new gauge gets the next address and serial number
+ble_gauge() {
+  local gauge=$TLC_STANDIN/ble/$1 n
+  shift
+  if [ ! -f "$gauge" ]; then
+    mkdir -p "$TLC_STANDIN/ble"
+    n=$(( $(ls "$TLC_STANDIN/ble" | wc -l) + 1 ))
+    set_keys "$gauge" "Address=0xC0FFEE00$(printf '%04X' "$n")" Name=TLC-BLE "Serial=7B$(printf '%04d' "$n")" \
+      Reference=00530319 Value=12.345 Unit=mm Battery=1 BatteryPercent=100 SleepDelay=10 Rssi=-60 Advertising=1 Link=1
+  fi
+  [ $# -gt 0 ] && set_keys "$gauge" "$@"
+  return 0
+}
+
 start() {
-  local usb=0
+  local usb=0 dongle=0 ble=0
   while [ $# -gt 0 ]; do
     case $1 in
       --usb) usb=$2; shift 2 ;;
+      --dongle) dongle=1; shift ;;
+      --ble) ble=$2; shift 2 ;;
       *) break ;;
     esac
   done
   row Win32_OperatingSystem os BuildNumber=19045 "Caption=Microsoft Windows 10 Pro"
   trap 'for p in "$RUN"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; rm -f "$p"; done' EXIT
   for ((i = 0; i < usb; i++)); do usb_plug "COM$((7 + i))"; done
+  for ((i = 1; i <= ble; i++)); do ble_gauge "gauge$i"; done
+  [ "$dongle" = 1 ] && dongle_plug COM3
   cd "$RUN"
   LD_PRELOAD=$BIN/libserialshim.so MONO_IOMAP=all mono "$BIN/TlcConnector.exe" "$@"
 }
@@ -92,7 +126,10 @@ case $command in
   start) start "$@" ;;
   usb-plug) usb_plug "$@" ;;
   usb-unplug) usb_unplug "$@" ;;
+  dongle-plug) dongle_plug "$@" ;;
+  dongle-unplug) usb_unplug "$@" ;;
+  ble-gauge) ble_gauge "$@" ;;
   set) gauge=$TLC_STANDIN/$1; shift; set_keys "$gauge" "$@" ;;
   press) gauge=$TLC_STANDIN/$1; set_keys "$gauge" "Press=$(( $(sed -n 's/^Press=//p' "$gauge" | head -1 || echo 0) + 1 ))" ;;
-  *) sed -n '2,18p' "$0"; exit 1 ;;
+  *) sed -n '2,24p' "$0"; exit 1 ;;
 esac
