@@ -78,16 +78,26 @@ namespace TlcConnector.Tests
         }
 
         /// <summary>
-        /// Stops the application. Its BLE detector, though removed, still ends discovery 20 s after
-        /// its last start, on the one BluegigaWorker that the next test's application opens again:
-        /// that timer ends with the test.
+        /// Stops the application as a service process would end. The one BluegigaWorker outlives
+        /// it here and the next application opens it again: the detector's timer, which ends
+        /// discovery 20 s after its start even once the detector is removed, ends with it, and the
+        /// devices' disconnections, which run in the background, are given time to fail on the
+        /// closed worker.
         /// </summary>
         private static void Stop(TlcConnectorApplication application)
         {
             DeviceDetectorBle detector = application.TlcConnector.DeviceDetectorManager.DeviceDetectorBle;
             application.Stop();
-            var autoStop = (System.Timers.Timer)typeof(DeviceDetectorBle).GetField("_autoStop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(detector);
-            autoStop.Stop();
+            EndAutoStop(detector);
+            System.Threading.Thread.Sleep(1500);
+        }
+
+        private static void EndAutoStop(DeviceDetectorBle detector)
+        {
+            if (detector != null)
+            {
+                ((System.Timers.Timer)typeof(DeviceDetectorBle).GetField("_autoStop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(detector)).Stop();
+            }
         }
 
         /// <summary>As the viewer does: discovery, install of the listed gauge, end of discovery.</summary>
@@ -353,6 +363,41 @@ namespace TlcConnector.Tests
                     // A reference missing from the model list names the instrument itself.
                     Assert.Equal("00999999", listed[1].Instrument.Label);
                     Assert.Equal("7B0002", listed[1].Instrument.SerialNumber);
+                }
+                finally
+                {
+                    Stop(application);
+                }
+            }
+        }
+
+        [Fact]
+        public void ADonglePluggedInLaterIsOpenedAndAnUnpluggedOneKeepsItsDevicesForNextTime()
+        {
+            using (var machine = new TestMachine())
+            {
+                Gauge(machine, "gauge1");
+                var application = new TlcConnectorApplication(new string[0]);
+                application.Start();
+                DeviceDetectorManager manager = application.TlcConnector.DeviceDetectorManager;
+                try
+                {
+                    // Device changes within 2 s of the last look for a dongle are not looked at.
+                    System.Threading.Thread.Sleep(2500);
+                    Assert.False(manager.HasBle);
+                    using (new Dongle(machine))
+                    {
+                        TestMachine.WaitFor(() => manager.HasBle, what: "the plugged dongle");
+                        DeviceDetectorBle detector = manager.DeviceDetectorBle;
+                        DeviceBleBluegiga device = Install(application);
+                        EndAutoStop(detector);
+                        System.Threading.Thread.Sleep(2500);
+                        machine.RemoveFile("wmi/Win32_PnPEntity/COM3");
+                        TestMachine.WaitFor(() => !manager.HasBle, what: "the unplugged dongle");
+                        Assert.Null(manager.DeviceDetectorBle);
+                        Assert.Empty(application.TlcConnector.Devices);
+                        Assert.Same(device, manager.DevicesBluegiga.Single());
+                    }
                 }
                 finally
                 {
