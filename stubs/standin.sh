@@ -131,5 +131,5 @@ case $command in
   ble-gauge) ble_gauge "$@" ;;
   set) gauge=$TLC_STANDIN/$1; shift; set_keys "$gauge" "$@" ;;
   press) gauge=$TLC_STANDIN/$1; set_keys "$gauge" "Press=$(( $(sed -n 's/^Press=//p' "$gauge" | head -1 || echo 0) + 1 ))" ;;
-  *) sed -n '2,23p' "$0"; exit 1 ;;
+  *) sed -n '2,22p' "$0"; exit 1 ;;
 esac
