@@ -2,14 +2,17 @@
 # Stand-in machine for the TLC Connector on Linux (not part of the product): lays out the stand-in
 # machine folder, plugs simulated devices in and out, and starts the service under Mono.
 #
-#   stubs/standin.sh start [--usb N] [--pedal] [--ble N] [--radio on|off] [--build B] [service arguments]
+#   stubs/standin.sh start [--usb N] [--pedal] [--dongle] [--ble N] [--radio on|off] [--build B] [service arguments]
 #                                   Windows 10 row (build B, default 19045), N USB gauges on COM7..,
-#                                   N advertising BLE gauges ble/BLE1.. and a Bluetooth radio (on
-#                                   with --ble unless --radio off), then the service in the
-#                                   foreground (Ctrl+C or end of input stops it and saves settings)
+#                                   a foot switch, a BLED112 dongle on COM3, N advertising BLE gauges
+#                                   ble/BLE1.. and a Bluetooth radio (on with --ble unless --radio
+#                                   off), then the service in the foreground (Ctrl+C or end of input
+#                                   stops it and saves settings)
 #   stubs/standin.sh usb-plug COMn [Key=Value...]   plug a USB gauge in (gauge file keys: see
 #                                   stubs/devices/TlcGauge.cs)
 #   stubs/standin.sh usb-unplug COMn                unplug it (WMI row and port gone)
+#   stubs/standin.sh dongle-plug COMn               plug a Bluegiga BLED112 dongle in
+#   stubs/standin.sh dongle-unplug COMn             unplug it
 #   stubs/standin.sh radio on|off                   switch the Bluetooth radio on or off
 #   stubs/standin.sh ble-gauge NAME [Key=Value...]  add or change the BLE gauge ble/NAME (BLE keys,
 #                                   e.g. Advertising=0, Link=0, BatteryPercent=40: see
@@ -109,12 +112,23 @@ ble_gauge() {
   [ $# -eq 0 ] || set_keys "$gauge" "$@"
 }
 
+# The BLED112 program reaches the gauges of $TLC_STANDIN/ble, which socat passes on to it.
+dongle_plug() {
+  local port=$1
+  socat pty,raw,echo=0,link="$RUN/$port" EXEC:"mono $DEVICES/Bled112/bin/Debug/net48/Bled112.exe" &
+  echo $! > "$RUN/$port.pid"
+  wait_link "$RUN/$port"
+  row Win32_PnPEntity "$port" "Caption=Bluegiga Bluetooth Low Energy ($port)" "DeviceID=USB\\VID_2458&PID_0001\\1" \
+    Manufacturer=Bluegiga ConfigManagerErrorCode=0
+}
+
 start() {
-  local usb=0 ble=0 state= build=19045
+  local usb=0 dongle=0 ble=0 state= build=19045
   while [ $# -gt 0 ]; do
     case $1 in
       --usb) usb=$2; shift 2 ;;
       --pedal) pedal_plug 1; shift ;;
+      --dongle) dongle=1; shift ;;
       --ble) ble=$2; state=${state:-on}; shift 2 ;;
       --radio) state=$2; shift 2 ;;
       --build) build=$2; shift 2 ;;
@@ -126,6 +140,7 @@ start() {
   for ((i = 0; i < usb; i++)); do usb_plug "COM$((7 + i))"; done
   [ -n "$state" ] && radio "$state"
   for ((i = 1; i <= ble; i++)); do ble_gauge "BLE$i"; done
+  [ "$dongle" = 1 ] && dongle_plug COM3
   cd "$RUN"
   LD_PRELOAD=$BIN/libserialshim.so MONO_IOMAP=all mono "$BIN/TlcConnector.exe" "$@"
 }
@@ -137,6 +152,8 @@ case $command in
   usb-plug) usb_plug "$@" ;;
   usb-unplug) usb_unplug "$@" ;;
   radio) radio "$@" ;;
+  dongle-plug) dongle_plug "$@" ;;
+  dongle-unplug) usb_unplug "$@" ;;
   ble-gauge) ble_gauge "$@" ;;
   set) gauge=$TLC_STANDIN/$1; shift; set_keys "$gauge" "$@" ;;
   pedal-plug) pedal_plug 1 ;;
@@ -144,5 +161,5 @@ case $command in
   pedal-press) printf '03 00 00 00\n00 00 00 00\n' >> "$TLC_STANDIN/hid/pedal/reports" ;;
   pedal-report) echo "$*" >> "$TLC_STANDIN/hid/pedal/reports" ;;
   press) gauge=$TLC_STANDIN/$1; set_keys "$gauge" "Press=$(( $(sed -n 's/^Press=//p' "$gauge" | head -1 || echo 0) + 1 ))" ;;
-  *) sed -n '2,25p' "$0"; exit 1 ;;
+  *) sed -n '2,28p' "$0"; exit 1 ;;
 esac
