@@ -194,9 +194,7 @@ namespace TlcConnector.Tests
                 {
                     InstrumentTlc instrument = Install(application).Instrument;
                     var manager = application.TlcConnector.ApplicationCommunicationManager;
-                    manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac is ApplicationCommunicationCsv);
-                    TestMachine.WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference is ApplicationCommunicationCsv && !manager.ActiveApplicationCommunicationIsChanging);
-                    var csv = manager.ApplicationCommunications.OfType<ApplicationCommunicationCsv>().Single();
+                    var csv = TestMachine.SelectOutput<ApplicationCommunicationCsv>(manager);
                     csv.FilePath = Path.Combine(machine.Folder, "measures.csv");
 
                     instrument.RefreshInstrumentValue();

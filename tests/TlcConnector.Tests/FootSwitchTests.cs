@@ -23,10 +23,8 @@ namespace TlcConnector.Tests
                 {
                     UsbTests.WaitForInstrument(application);
                     var manager = application.TlcConnector.ApplicationCommunicationManager;
-                    var csv = manager.ApplicationCommunications.OfType<ApplicationCommunicationCsv>().Single();
+                    var csv = TestMachine.SelectOutput<ApplicationCommunicationCsv>(manager);
                     csv.FilePath = Path.Combine(machine.Folder, "measures.csv");
-                    manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().IndexOf(csv);
-                    TestMachine.WaitFor(() => csv.Enabled && !manager.ActiveApplicationCommunicationIsChanging);
                     int Lines() => File.Exists(csv.FilePath) ? File.ReadAllLines(csv.FilePath).Length : 0;
 
                     // Pressed, still held, then released: one reading.

@@ -22,10 +22,7 @@ namespace TlcConnector.Tests
 
         private static T Select<T>(TlcConnectorApplication application) where T : ApplicationCommunication
         {
-            var manager = application.TlcConnector.ApplicationCommunicationManager;
-            manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac is T);
-            TestMachine.WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference is T && !manager.ActiveApplicationCommunicationIsChanging, what: typeof(T).Name);
-            return (T)manager.ApplicationCommunicationActiveOutput.Reference;
+            return TestMachine.SelectOutput<T>(application.TlcConnector.ApplicationCommunicationManager);
         }
 
         /// <summary>The statistics program's end of a virtual port pair.</summary>
@@ -194,10 +191,8 @@ namespace TlcConnector.Tests
                 var manager = root.ApplicationCommunicationManager;
                 manager.Initialize(root.Devices);
                 manager.Start();
-                var csv = manager.ApplicationCommunications.OfType<ApplicationCommunicationCsv>().Single();
+                var csv = TestMachine.SelectOutput<ApplicationCommunicationCsv>(manager);
                 csv.FilePath = Path.Combine(machine.Folder, "measures.csv");
-                manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().IndexOf(csv);
-                TestMachine.WaitFor(() => csv.Enabled && !manager.ActiveApplicationCommunicationIsChanging);
                 Assert.Single(manager.ApplicationCommunications, ac => ac.Enabled);
 
                 var instrument = new InstrumentTlc { SerialNumber = "7Q4947", DeviceValue = 1.5 };

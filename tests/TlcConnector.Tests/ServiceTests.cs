@@ -28,13 +28,6 @@ namespace TlcConnector.Tests
             return application.TlcConnector.Instruments.First(i => i.SerialNumber == serialNumber);
         }
 
-        private static void SelectOutput(TlcConnectorApplication application, Type output)
-        {
-            var manager = application.TlcConnector.ApplicationCommunicationManager;
-            manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac.GetType() == output);
-            TestMachine.WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference?.GetType() == output && !manager.ActiveApplicationCommunicationIsChanging, what: output.Name);
-        }
-
         [Fact]
         public void StopSavesTheSettingsThatTheNextStartFindsAgain()
         {
@@ -48,7 +41,7 @@ namespace TlcConnector.Tests
                 var instrument = Instrument(first, "43PX8B26");
                 instrument.PresetEnabled = true;
                 instrument.Preset(5);
-                SelectOutput(first, typeof(ApplicationCommunicationCsv));
+                TestMachine.SelectOutput<ApplicationCommunicationCsv>(first.TlcConnector.ApplicationCommunicationManager);
                 first.TlcConnector.ApplicationCommunicationManager.ApplicationCommunications.OfType<ApplicationCommunicationCsv>().Single().ExportSerialNumber = true;
                 first.Stop();
 
@@ -113,7 +106,7 @@ namespace TlcConnector.Tests
                 try
                 {
                     var instrument = Instrument(application, "43PX8B26");
-                    SelectOutput(application, typeof(ApplicationCommunicationCsv));
+                    TestMachine.SelectOutput<ApplicationCommunicationCsv>(application.TlcConnector.ApplicationCommunicationManager);
                     var csv = application.TlcConnector.ApplicationCommunicationManager.ApplicationCommunications.OfType<ApplicationCommunicationCsv>().Single();
                     csv.FilePath = Path.Combine(machine.Folder, "out", "measures.csv");
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -75,6 +76,14 @@ namespace TlcConnector.Tests
                 Assert.True(watch.ElapsedMilliseconds < timeoutMs, $"Timed out waiting for {what}");
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Makes T the active output, as the viewer does by its index, and waits for the switch.</summary>
+        public static T SelectOutput<T>(ApplicationCommunicationManager manager) where T : ApplicationCommunication
+        {
+            manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac is T);
+            WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference is T && !manager.ActiveApplicationCommunicationIsChanging, what: typeof(T).Name);
+            return (T)manager.ApplicationCommunicationActiveOutput.Reference;
         }
 
         public void Dispose()

@@ -169,9 +169,7 @@ namespace TlcConnector.Tests
                 {
                     var instrument = DiscoverAndInstall(application).Instrument;
                     var manager = application.TlcConnector.ApplicationCommunicationManager;
-                    manager.SelectedApplicationCommunicationIndex = manager.AvailableApplicationCommunications.ToList().FindIndex(ac => ac is ApplicationCommunicationCsv);
-                    TestMachine.WaitFor(() => manager.ApplicationCommunicationActiveOutput.Reference is ApplicationCommunicationCsv && !manager.ActiveApplicationCommunicationIsChanging);
-                    var csv = (ApplicationCommunicationCsv)manager.ApplicationCommunicationActiveOutput.Reference;
+                    var csv = TestMachine.SelectOutput<ApplicationCommunicationCsv>(manager);
                     csv.FilePath = Path.Combine(machine.Folder, "measures.csv");
 
                     instrument.RefreshInstrumentValue();
