@@ -44,6 +44,7 @@ namespace WoopsaHmi
         private readonly Dictionary<string, WoopsaHmiClientWpfAdapter> _children = new Dictionary<string, WoopsaHmiClientWpfAdapter>();
         private readonly Dictionary<string, WoopsaHmiList> _lists = new Dictionary<string, WoopsaHmiList>();
         private readonly Dictionary<string, WpfCommand> _commands = new Dictionary<string, WpfCommand>();
+        private readonly HashSet<string> _missed = new HashSet<string>();
         private volatile bool _isSubscribed;
         private bool _polledByParent;
         private Timer _timer;
@@ -108,20 +109,37 @@ namespace WoopsaHmi
                 return false;
             }
 
-            switch (_description.KindOf(property))
+            try
             {
-                case WoopsaHmiMemberKind.Value:
-                    result = Read(property, true);
-                    break;
-                case WoopsaHmiMemberKind.Object:
-                    result = GetChild(property, null);
-                    break;
-                default:
-                    result = GetList(property);
-                    break;
+                result = Get(property);
+            }
+            catch (Exception)
+            {
+                lock (_sync)
+                {
+                    _missed.Add(property.Name);
+                }
+
+                throw;
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The value, child adapter or list of a member, which is followed from then on.
+        /// </summary>
+        private object Get(PropertyInfo property)
+        {
+            switch (_description.KindOf(property))
+            {
+                case WoopsaHmiMemberKind.Value:
+                    return Read(property, true);
+                case WoopsaHmiMemberKind.Object:
+                    return GetChild(property, null);
+                default:
+                    return GetList(property);
+            }
         }
 
         public override bool TrySetMember(SetMemberBinder binder, object value)
@@ -368,7 +386,8 @@ namespace WoopsaHmi
 
         /// <summary>
         /// Reads again what this adapter follows and tells the changes; then its children and list
-        /// items do the same. A member that cannot be read now is left as it was.
+        /// items do the same. A member that cannot be read now is left as it was; one that could
+        /// not be read when asked for is tried again, and told by PropertyChanged once it answers.
         /// </summary>
         private void Poll()
         {
@@ -377,11 +396,13 @@ namespace WoopsaHmi
                 return;
             }
 
+            string[] missed;
             string[] values;
             string[] children;
             string[] lists;
             lock (_sync)
             {
+                missed = _missed.ToArray();
                 values = _values.Keys.ToArray();
                 children = _children.Keys.ToArray();
                 lists = _lists.Keys.ToArray();
@@ -417,6 +438,20 @@ namespace WoopsaHmi
                 {
                     item.Poll();
                 }
+            }
+
+            foreach (string name in missed)
+            {
+                Try(() =>
+                {
+                    Get(_description.FindProperty(name));
+                    lock (_sync)
+                    {
+                        _missed.Remove(name);
+                    }
+
+                    Notify(name);
+                });
             }
         }
 
