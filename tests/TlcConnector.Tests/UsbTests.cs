@@ -15,7 +15,8 @@ namespace TlcConnector.Tests
     {
         internal static InstrumentTlc WaitForInstrument(TlcConnectorApplication application)
         {
-            TestMachine.WaitFor(() => application.TlcConnector.Instruments.Any(), what: "the USB instrument");
+            // Until its connection (identification and first value) has ended, which reads the gauge too.
+            TestMachine.WaitFor(() => application.TlcConnector.Instruments.Any(i => i.Device?.IsInstrumentConnecting == false), what: "the USB instrument");
             return application.TlcConnector.Instruments.Single();
         }
 
