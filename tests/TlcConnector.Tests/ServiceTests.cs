@@ -115,7 +115,7 @@ namespace TlcConnector.Tests
                     string line = File.ReadAllLines(csv.FilePath).Single();
                     string[] fields = line.Split(';');
                     Assert.Equal(4, fields.Length);
-                    Assert.Equal(instrument.Value.ToString("F2", CultureInfo.InvariantCulture), fields[0]);
+                    Assert.Equal(instrument.Value.ToString("F" + instrument.DeviceValuePreciseDecimals, CultureInfo.InvariantCulture), fields[0]);
                     Assert.Equal(DateTime.Now.ToString("d"), fields[1]);
                     Assert.Equal("DIAL INDICATOR 12.5", fields[3]);
 
