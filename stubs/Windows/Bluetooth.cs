@@ -67,7 +67,7 @@ namespace Windows.Devices.Bluetooth
             _tx = tlc.Add(peripheral.TxUuid, GattCharacteristicProperties.Notify);
             var battery = new GattDeviceService(this, GattServiceUuids.Battery);
             _battery = battery.Add(GattCharacteristicUuids.BatteryLevel, GattCharacteristicProperties.Read | GattCharacteristicProperties.Notify);
-            _services = new[] { tlc, battery };
+            _services = peripheral.BatteryService ? new[] { tlc, battery } : new[] { tlc };
 
             _gauge = new TlcGauge(_file);
             _gauge.Spontaneous += OnSpontaneous;

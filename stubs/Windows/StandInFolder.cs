@@ -11,11 +11,13 @@
 //     Link=1                   0: the peripheral drops its link and refuses connections
 //     Rssi=-60                 advertised signal strength in dBm
 //     BatteryPercent=100       battery level characteristic (0 to 100)
+//     BatteryService=1         0: the peripheral has no battery service
 //     CompanyId=0x053D         manufacturer id of the advertised manufacturer data
 //     ServiceUuid=6e400001-b5a3-f393-e0a9-e50e24dcca9e   TLC (UART) service
 //     RxUuid=6e400002-b5a3-f393-e0a9-e50e24dcca9e        RX characteristic (PC writes commands)
 //     TxUuid=6e400003-b5a3-f393-e0a9-e50e24dcca9e        TX characteristic (peripheral notifies)
-// A connected peripheral does not advertise.
+// A connected peripheral does not advertise; an empty Serial is advertised without its serial
+// number section.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -95,6 +97,7 @@ namespace StandIn.Bluetooth
             BatteryPercent = int.TryParse(Get(values, "BatteryPercent", "100"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int battery)
                 ? Math.Max(0, Math.Min(100, battery))
                 : 100;
+            BatteryService = Get(values, "BatteryService", "1") != "0";
             CompanyId = (ushort)(ParseHex(Get(values, "CompanyId", "0x053D")) ?? 0x053D);
             ServiceUuid = ParseGuid(Get(values, "ServiceUuid"), DefaultServiceUuid);
             RxUuid = ParseGuid(Get(values, "RxUuid"), DefaultRxUuid);
@@ -110,6 +113,7 @@ namespace StandIn.Bluetooth
         public bool Link { get; }
         public short Rssi { get; }
         public int BatteryPercent { get; }
+        public bool BatteryService { get; }
         public ushort CompanyId { get; }
         public Guid ServiceUuid { get; }
         public Guid RxUuid { get; }
@@ -169,15 +173,18 @@ namespace StandIn.Bluetooth
             return All().FirstOrDefault(p => p.Address == address);
         }
 
-        /// <summary>[length][reference][length][serial], ASCII, as TLC instruments advertise them.</summary>
+        /// <summary>[length][reference][length][serial], ASCII, as TLC instruments advertise them; [reference] alone without a serial.</summary>
         public byte[] ManufacturerData()
         {
             byte[] reference = Encoding.ASCII.GetBytes(Reference);
             byte[] serial = Encoding.ASCII.GetBytes(Serial);
             var data = new List<byte> { (byte)reference.Length };
             data.AddRange(reference);
-            data.Add((byte)serial.Length);
-            data.AddRange(serial);
+            if (serial.Length > 0)
+            {
+                data.Add((byte)serial.Length);
+                data.AddRange(serial);
+            }
             return data.ToArray();
         }
 

@@ -79,25 +79,19 @@ namespace TlcConnector.Tests
 
         /// <summary>
         /// Stops the application as a service process would end. The one BluegigaWorker outlives
-        /// it here and the next application opens it again: the detector's timer, which ends
-        /// discovery 20 s after its start even once the detector is removed, ends with it, and the
-        /// devices' disconnections, which run in the background, are given time to fail on the
-        /// closed worker.
+        /// it here and the next application opens it again: the devices' disconnections, which run
+        /// in the background, are given time to fail on the closed worker.
         /// </summary>
         private static void Stop(TlcConnectorApplication application)
         {
-            DeviceDetectorBle detector = application.TlcConnector.DeviceDetectorManager.DeviceDetectorBle;
             application.Stop();
-            EndAutoStop(detector);
             System.Threading.Thread.Sleep(1500);
         }
 
-        private static void EndAutoStop(DeviceDetectorBle detector)
+        /// <summary>The detector's timer that ends discovery 20 s after its start.</summary>
+        private static System.Timers.Timer AutoStop(DeviceDetectorBle detector)
         {
-            if (detector != null)
-            {
-                ((System.Timers.Timer)typeof(DeviceDetectorBle).GetField("_autoStop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(detector)).Stop();
-            }
+            return (System.Timers.Timer)typeof(DeviceDetectorBle).GetField("_autoStop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(detector);
         }
 
         /// <summary>As the viewer does: discovery, install of the listed gauge, end of discovery.</summary>
@@ -174,6 +168,26 @@ namespace TlcConnector.Tests
                     Assert.Equal("TWIN-CAL DALLAVEL IP67 150 SQ", instrument.Label);
                     Assert.Equal(12.345, instrument.Value);
                     Assert.Empty(application.TlcConnector.DeviceDetectorManager.DeviceDetectorBle.AvailableDevices);
+                }
+                finally
+                {
+                    Stop(application);
+                }
+            }
+        }
+
+        [Fact]
+        public void AGaugeWithoutBatteryServiceIsIdentifiedToo()
+        {
+            using (var machine = new TestMachine())
+            using (new Dongle(machine))
+            {
+                Gauge(machine, "gauge1", "BatteryService=0");
+                var application = Start();
+                try
+                {
+                    Install(application);
+                    Assert.Equal("7B0001", application.TlcConnector.Instruments.Single().SerialNumber);
                 }
                 finally
                 {
@@ -342,6 +356,7 @@ namespace TlcConnector.Tests
                 Gauge(machine, "unknown", "Address=0xC0FFEE000002", "Serial=7B0002", "Reference=00999999");
                 Gauge(machine, "other", "Address=0xC0FFEE000003", "CompanyId=0x0059");
                 Gauge(machine, "silent", "Address=0xC0FFEE000004", "Advertising=0");
+                Gauge(machine, "noserial", "Address=0xC0FFEE000005", "Serial=");
                 var application = Start();
                 try
                 {
@@ -353,14 +368,19 @@ namespace TlcConnector.Tests
                     Assert.Empty(detector.AvailableDevices);
 
                     detector.Start();
-                    TestMachine.WaitFor(() => detector.AvailableDevices.Count == 2, what: "two gauges");
+                    TestMachine.WaitFor(() => detector.AvailableDevices.Count == 3, what: "three gauges");
                     System.Threading.Thread.Sleep(1000);
                     detector.Stop();
+                    // Stopped early, discovery no longer ends 20 s after its start.
+                    Assert.False(AutoStop(detector).Enabled);
                     var listed = detector.AvailableDevices.Cast<DeviceBleBluegiga>().OrderBy(d => d.BluetoothAddress).ToList();
-                    Assert.Equal(new[] { GaugeAddress, GaugeAddress + 1 }, listed.Select(d => d.BluetoothAddress));
+                    Assert.Equal(new[] { GaugeAddress, GaugeAddress + 1, GaugeAddress + 4 }, listed.Select(d => d.BluetoothAddress));
                     // A reference missing from the model list names the instrument itself.
                     Assert.Equal("00999999", listed[1].Instrument.Label);
                     Assert.Equal("7B0002", listed[1].Instrument.SerialNumber);
+                    // A gauge that advertises no serial number gets a made-up one of its own.
+                    Assert.False(listed[2].Instrument.HasSerialNumber);
+                    Assert.True(Guid.TryParse(listed[2].Instrument.SerialNumber, out _));
                 }
                 finally
                 {
@@ -386,9 +406,7 @@ namespace TlcConnector.Tests
                     using (new Dongle(machine))
                     {
                         TestMachine.WaitFor(() => manager.HasBle, what: "the plugged dongle");
-                        DeviceDetectorBle detector = manager.DeviceDetectorBle;
                         DeviceBleBluegiga device = Install(application);
-                        EndAutoStop(detector);
                         System.Threading.Thread.Sleep(2500);
                         machine.RemoveFile("wmi/Win32_PnPEntity/COM3");
                         TestMachine.WaitFor(() => !manager.HasBle, what: "the unplugged dongle");

@@ -22,6 +22,19 @@ namespace TlcConnector.Tests
             Assert.Equal(0, Run(file, "5.678"));
 
             Assert.Equal("1.234;01/02/2026 name\r\n5.678", File.ReadAllText(file));
+
+            // A bare file name is a file of the current directory.
+            string previous = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = Path.GetDirectoryName(file);
+            try
+            {
+                Assert.Equal(0, Run("bare.csv", "9.0"));
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = previous;
+            }
+            Assert.Equal("9.0", File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "bare.csv")));
         }
 
         [Fact]

@@ -174,6 +174,8 @@ namespace TlcConnector.Tests
             qdas.AddDevice(first);
             qdas.AddDevice(second);
             Assert.Throws<ChannelAlreadyInUseException>(() => qdas.DevicesChannel.Single(c => c.Device.Reference == second).Channel = 1);
+            // A device may be given the channel it already has, as a reload does.
+            qdas.DevicesChannel.Single(c => c.Device.Reference == second).Channel = 2;
 
             qdas.DevicesChannel.Single(c => c.Device.Reference == first).Channel = 5;
             qdas.RemoveDevice(first);
@@ -205,6 +207,12 @@ namespace TlcConnector.Tests
                 manager.InstrumentValueUpdated(instrument);
                 TestMachine.WaitFor(() => File.Exists(csv.FilePath));
                 Assert.Single(File.ReadAllLines(csv.FilePath));
+
+                // Without the virtual port driver, outputs listed before Custom are not available;
+                // the viewer's current output is still the active one.
+                var custom = TestMachine.SelectOutput<ApplicationCommunicationCustom>(manager);
+                manager.HasVirtualCom = false;
+                Assert.Same(custom, ((IApplicationCommunicationManager)manager).CurrentApplicationCommunication);
             }
         }
     }

@@ -64,9 +64,12 @@ namespace TlcConnector.Tests
                     TestMachine.WaitFor(() => File.Exists(csv.FilePath), what: "the value asked for");
                     gauge.Set("Value=7.500", "Press=1");
                     TestMachine.WaitFor(() => File.ReadAllLines(csv.FilePath).Length == 2, what: "the value sent unasked");
+                    // A value that comes in pieces over more than 100 ms, each soon after the last.
+                    gauge.Set("SendPause=30", "Value=-1.250", "Press=2");
+                    TestMachine.WaitFor(() => File.ReadAllLines(csv.FilePath).Length == 3, what: "the value sent slowly");
 
                     var values = File.ReadAllLines(csv.FilePath).Select(l => l.Split(';')[0]).ToArray();
-                    Assert.Equal(new[] { "12.345", "7.500" }, values);
+                    Assert.Equal(new[] { "12.345", "7.500", "-1.250" }, values);
                 }
                 finally
                 {

@@ -159,6 +159,30 @@ namespace TlcConnector.Tests
         }
 
         [Fact]
+        public void AGaugeWithoutBatteryServiceConnectsAndAnAbsentOneIsUnreachable()
+        {
+            using (var machine = new TestMachine())
+            {
+                NewGauge(machine, "BLE1", "BatteryService=0");
+                var application = StartWithRadioOn(machine);
+                try
+                {
+                    var device = DiscoverAndInstall(application);
+                    // As an advertisement of the installed gauge does: connecting again.
+                    device.ConnectAsync().GetAwaiter().GetResult();
+                    Assert.True(device.IsConnected);
+
+                    File.Delete(Path.Combine(machine.StandIn, "ble", "BLE1"));
+                    Assert.Throws<DeviceCommunicationBleUnreachableException>(() => device.ConnectAsync().GetAwaiter().GetResult());
+                }
+                finally
+                {
+                    application.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void ValuesOnRequestAndSentUnaskedReachTheCsvFile()
         {
             using (var machine = new TestMachine())

@@ -237,9 +237,8 @@ namespace TlcConnector
 
         IApplicationCommunicationCustom IApplicationCommunicationManager.ApplicationCommunicationCustom => ApplicationCommunications.FirstOrDefault(ac => ac is ApplicationCommunicationCustom && ac.Available) as ApplicationCommunicationCustom;
         /// <summary>
-        /// Indexes the full list with an index counted over available outputs; the two agree only
-        /// while every output before the active one is available.
+        /// The selected index counts available outputs only, so it indexes those.
         /// </summary>
-        IApplicationCommunication IApplicationCommunicationManager.CurrentApplicationCommunication => ApplicationCommunications[SelectedApplicationCommunicationIndex];
+        IApplicationCommunication IApplicationCommunicationManager.CurrentApplicationCommunication => AvailableApplicationCommunications.ElementAt(SelectedApplicationCommunicationIndex);
     }
 }

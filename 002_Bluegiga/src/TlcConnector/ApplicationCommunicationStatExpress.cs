@@ -224,8 +224,8 @@ namespace TlcConnector
 
         private void OnVirtualComDataReceived(IoChannelVirtualCom virtualPort, string data)
         {
-            // Only "\n" is removed; a request ending in "\r\n" keeps its "\r" and is not taken as
-            // "?".
+            // The port already cut the request at its "\r"; the "\n" of a "\r\n" ending comes
+            // before the next request and is removed here.
             data = data.Replace("\n", "");
             Logger.Trace($"{LogPrefix} Data received from STAT-EXPRESS : '{data}'");
             var instrument = DevicesComPort.FirstOrDefault(icp => icp.VirtualCom == virtualPort)?.Device.Reference?.Instrument;

@@ -147,6 +147,14 @@ namespace TlcConnector
         public void ValueChangedHandler(object sender, Bluegiga.BLE.Events.ATTClient.AttributeValueEventArgs e)
         {
             Logger.Trace($"{LogPrefix} New attribute value : atthandle={e.atthandle}, type={e.type}, value=[{Utils.ByteArrayToHexString(e.value)}]");
+            // The value of a pending read ends it and goes to the read listeners as its
+            // little-endian unsigned value, e.g. a battery level byte 0x55 gives "85".
+            if (_pendingProcedures.TryGetValue(e.atthandle, out State pending) && pending == State.ReadCharacteristic)
+            {
+                _pendingProcedures.Remove(e.atthandle);
+                CaracteristicReadFinished?.Invoke(this, $"{e.value.Reverse().Aggregate(0UL, (value, b) => (value << 8) | b)}");
+                return;
+            }
             // The first subscribed characteristic with a matching handle gets the value;
             // notifications for unsubscribed handles are logged and dropped.
             var characteristic = _subscribedCharacteristics.FirstOrDefault(c => c.Handle == e.atthandle);
@@ -200,8 +208,8 @@ namespace TlcConnector
                         Logger.Trace($"{LogPrefix} Characteristic has been written");
                         CaracteristicWriteFinished?.Invoke(this);
                         break;
-                    // Read completion raises nothing here; the value is delivered through
-                    // AttributeReadResponse.
+                    // A read that completes here failed; a value read is delivered through
+                    // ValueChangedHandler.
                     case State.ReadCharacteristic:
                         Logger.Trace($"{LogPrefix} Characteristic has been read");
                         break;
@@ -248,8 +256,8 @@ namespace TlcConnector
 
         public void AttributeReadResponse(object sender, ushort result)
         {
-            // Listeners receive the numeric result as a decimal string, not the attribute's bytes.
-            CaracteristicReadFinished?.Invoke(this, $"{result}");
+            // Only the request's result; the value read comes with the attribute value event.
+            Logger.Trace($"{LogPrefix} Read requested : result={result}");
         }
     }
 }

@@ -202,13 +202,6 @@ namespace TlcConnector
 					Parity = Parity.None
 				};
 
-				//Data reader
-				_dataReader = new Thread(DataReaderThread)
-				{
-					Priority = ThreadPriority.AboveNormal
-				};
-				_dataReader.Start();
-
 				Logger.Trace($"{LogPrefix} Opening Bluegiga dongle");
 				_serialPort.Open();
 				SerialPortDataReceivedWatcher.Watch(_serialPort);
@@ -216,6 +209,14 @@ namespace TlcConnector
 
 				// Init the BLE library with default options
 				_bgLib = new BGLib();
+
+				// Data reader, started once the port is open and the parser exists
+				_dataReader = new Thread(DataReaderThread)
+				{
+					Priority = ThreadPriority.AboveNormal
+				};
+				_dataReader.Start();
+
 				// Handlers must be attached before the disconnect loop below. Each Disconnect only
 				// sends; the next SendCommandLock waits for the previous response. Without
 				// OnDisconnectResponse every step would wait the full command timeout.
@@ -263,6 +264,12 @@ namespace TlcConnector
 		/// </summary>
 		public void Close()
 		{
+			// Nothing is open when Open found no dongle or Close already ran.
+			if (_bgLib == null)
+			{
+				return;
+			}
+
 			// Close all open connections on close
 			try
 			{
@@ -452,11 +459,20 @@ namespace TlcConnector
 			// The procedure lock is taken before the command lock. It is released by
 			// ConnectionStatusEvent or by the EndProcedure response after the watchdog.
 			StartProcedureLock(BluegigaProcedures.Connect);
-			SendCommandLock(commandName);
-			// Converts to radio units with truncation: intervals in 1.25 ms steps, timeout in 10
-			// ms steps. E.g. 30 ms gives 24, 31 ms gives 24 (24.8 truncated), and timeout 1000
-			// gives 100. Latency is passed unchanged.
-			SendCommandAsync(_bgLib.BLECommandGAPConnectDirect(address, addressType, (ushort)(minimalConnectionInterval / 1.25), (ushort)(maximalConnectionInterval / 1.25), (ushort)(timeout / 10), latency), commandName);
+			try
+			{
+				SendCommandLock(commandName);
+				// Converts to radio units with truncation: intervals in 1.25 ms steps, timeout in 10
+				// ms steps. E.g. 30 ms gives 24, 31 ms gives 24 (24.8 truncated), and timeout 1000
+				// gives 100. Latency is passed unchanged.
+				SendCommandAsync(_bgLib.BLECommandGAPConnectDirect(address, addressType, (ushort)(minimalConnectionInterval / 1.25), (ushort)(maximalConnectionInterval / 1.25), (ushort)(timeout / 10), latency), commandName);
+			}
+			catch
+			{
+				// The command was not sent, so no completion will release the procedure.
+				ProcedureEndedSuccessfully();
+				throw;
+			}
 		}
 
 		private void OnConnectResponse(object s, ConnectDirectEventArgs eventArgs)
@@ -510,8 +526,17 @@ namespace TlcConnector
 			// Tied to the connection so its ATT completion event or its disconnect releases the
 			// procedure.
 			StartProcedureLock(BluegigaProcedures.ServiceDiscovery, connection);
-			SendCommandLock(commandName);
-			SendCommandAsync(_bgLib.BLECommandATTClientReadByGroupType(connection, start, end, uuid), commandName);
+			try
+			{
+				SendCommandLock(commandName);
+				SendCommandAsync(_bgLib.BLECommandATTClientReadByGroupType(connection, start, end, uuid), commandName);
+			}
+			catch
+			{
+				// The command was not sent, so no completion will release the procedure.
+				ProcedureEndedSuccessfully();
+				throw;
+			}
 		}
 
 		private void OnStartServiceDiscoveryResponse(object s, ReadByGroupTypeEventArgs readByGroupTypeEventArgs)
@@ -541,8 +566,17 @@ namespace TlcConnector
 		{
 			string commandName = "Characteristic discovery";
 			StartProcedureLock(BluegigaProcedures.CharacteristicDiscovery, connection);
-			SendCommandLock(commandName);
-			SendCommandAsync(_bgLib.BLECommandATTClientFindInformation(connection, start, end), commandName);
+			try
+			{
+				SendCommandLock(commandName);
+				SendCommandAsync(_bgLib.BLECommandATTClientFindInformation(connection, start, end), commandName);
+			}
+			catch
+			{
+				// The command was not sent, so no completion will release the procedure.
+				ProcedureEndedSuccessfully();
+				throw;
+			}
 		}
 
 		private void OnStartCharacteristicDiscoveryResponse(object s, EventArgs e)
@@ -866,7 +900,8 @@ namespace TlcConnector
 			Logger.Debug($"{LogPrefix} Sending command '{name}'...");
 
 			// If no response arrives within CommandTimeoutMs, clears the flag so later commands
-			// are not blocked.
+			// are not blocked. Each command gets its own token, as the last one was cancelled.
+			_commandWatchdogTokenSource = new CancellationTokenSource();
 			Task.Delay(CommandTimeoutMs).ContinueWith(t =>
 			{
 				try

@@ -506,7 +506,12 @@ namespace TlcConnector
                 catch
                 {
                     _connection.CaracteristicWriteFinished -= BatteryLevelOnSubscribed;
+                    OnConnected();
                 }
+            }
+            else
+            {
+                OnConnected();
             }
         }
 
@@ -528,7 +533,8 @@ namespace TlcConnector
                 IsConnecting = false;
             }
 
-            // Battery discovery failures are ignored because battery data is optional.
+            // Battery discovery failures are ignored because battery data is optional: without
+            // it the instrument is attached at once.
             if (_batteryService != null)
             {
                 _connection.CharacteristicDiscoveryFinished += OnBatteryServiceCharacteristicDiscoveryFinished;
@@ -539,13 +545,18 @@ namespace TlcConnector
                 catch
                 {
                     _connection.CharacteristicDiscoveryFinished -= OnBatteryServiceCharacteristicDiscoveryFinished;
+                    OnConnected();
                 }
+            }
+            else
+            {
+                OnConnected();
             }
         }
 
         /// <summary>
-        /// This handler also fires OnConnected to attach the instrument. Without a working battery
-        /// service, it is never reached from here.
+        /// This handler also fires OnConnected to attach the instrument; without a working battery
+        /// service, the battery steps fire it instead.
         /// </summary>
         private void BatteryLevelOnSubscribed(BluegigaConnection sender)
         {

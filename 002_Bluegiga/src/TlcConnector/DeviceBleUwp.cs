@@ -65,9 +65,21 @@ namespace TlcConnector
 
         public override async Task ConnectAsync()
         {
+            // The device object of an earlier connection is released with its handler, so its
+            // status no longer reaches this device.
+            if (_bluetoothLeDevice != null)
+            {
+                _bluetoothLeDevice.ConnectionStatusChanged -= BluetoothLeDeviceOnConnectionStatusChanged;
+                _bluetoothLeDevice.Dispose();
+            }
             try
             {
                 _bluetoothLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(BluetoothAddress);
+                // The lookup gives null when the device is absent or out of range.
+                if (_bluetoothLeDevice == null)
+                {
+                    throw new TlcConnectorApi.DeviceCommunicationBleUnreachableException();
+                }
             }
             catch
             {
@@ -349,18 +361,24 @@ namespace TlcConnector
                 throw new TlcConnectorApi.DeviceCommunicationBleConnectionException();
             }
 
-            // Subscribe to notify events from the uart tx characteristic.
-            await SubscribeCharacteristic(_txGattCharacteristic, TxGattCharacteristicOnValueChanged);
+            // Subscribe to notify events from the uart tx characteristic; without them no data
+            // would ever arrive.
+            if (await SubscribeCharacteristic(_txGattCharacteristic, TxGattCharacteristicOnValueChanged) != GattCommunicationStatus.Success)
+            {
+                Logger.Error($"{LogPrefix} Could not subscribe to BLE TLC TX characteristic");
+                throw new TlcConnectorApi.DeviceCommunicationBleConnectionException();
+            }
         }
 
-        private async Task SubscribeCharacteristic(GattCharacteristic characteristic, TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> handler)
+        private async Task<GattCommunicationStatus> SubscribeCharacteristic(GattCharacteristic characteristic, TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> handler)
         {
-            // The returned status is not checked. The handler is attached even if the descriptor
+            // The status is returned to the caller. The handler is attached even if the descriptor
             // write failed.
             var status = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(
                 GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
             characteristic.ValueChanged += handler;
+            return status;
         }
 
         private async Task UnsubscribeCharacteristic(GattCharacteristic characteristic, TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> handler)
@@ -376,7 +394,8 @@ namespace TlcConnector
         private async Task InitializeBatteryService()
         {
             var services = await _bluetoothLeDevice.GetGattServicesForUuidAsync(GattServiceUuids.Battery);
-            if (services.Status == GattCommunicationStatus.Success)
+            // A device without the service answers Success with an empty list.
+            if (services.Status == GattCommunicationStatus.Success && services.Services.Any())
             {
                 _batteryService = services.Services.First();
                 Logger.Trace($"{LogPrefix} battery service available");
@@ -390,7 +409,7 @@ namespace TlcConnector
             }
 
             var characteristics = await _batteryService.GetCharacteristicsForUuidAsync(GattCharacteristicUuids.BatteryLevel);
-            if (characteristics.Status == GattCommunicationStatus.Success)
+            if (characteristics.Status == GattCommunicationStatus.Success && characteristics.Characteristics.Any())
             {
                 _batteryCharacteristic = characteristics.Characteristics.First();
                 Logger.Trace($"{LogPrefix} battery characteristic available");

@@ -21,11 +21,9 @@ namespace TlcConnector
             set
             {
                 // A channel number must be unique within the containing list; with no container
-                // any value is accepted.
+                // any value is accepted. This instance may keep the channel it already holds.
                 ConceptStaticList<DeviceChannelConfig> container = (ConceptStaticList<DeviceChannelConfig>)Container;
-                // The check also runs against this instance, so setting the channel it already
-                // holds throws.
-                if (container == null || container.All(config => config.Channel != value))
+                if (container == null || container.All(config => config == this || config.Channel != value))
                 {
                     _channel = value; 
                 }

@@ -179,8 +179,9 @@ namespace TlcConnector {
                 serialNumber = Encoding.Default.GetString(data.Take(length).ToArray());
             }
             catch {
+                // No serial number section: the instrument gets a made-up one.
                 Logger.Warn($"{LogPrefix} Could not get instrument serial number");
-                serialNumber = "-";
+                serialNumber = null;
             }          
         }
 
@@ -203,6 +204,8 @@ namespace TlcConnector {
         /// Stops the scanning process
         /// </summary>
         public override void Stop() {
+            // The 20 s timer ends with the discovery, so it cannot stop a later connection scan.
+            _autoStop.Stop();
             InternalStop();
             _discoveryMode = false;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using System.Threading.Tasks;
 using Concept.Model;
 using NLog;
 using TlcConnectorApi;
@@ -134,7 +135,8 @@ public class DeviceDetectorManager : DallavelComponent, IDeviceDetectorManager{
         // Throttle: bursts of device-change events within 2 s lead to a single BLE check.
         if (_lastBleCheck < DateTime.Now - TimeSpan.FromSeconds(2)) { 
             try {
-                InitializeBle();
+                // Waited for, so that its failure is caught here.
+                InitializeBle().GetAwaiter().GetResult();
             }
             catch (Exception e) {
                 Logger.Error($"{LogPrefix} Error while checking for BLueGiga dongle.");
@@ -167,7 +169,7 @@ public class DeviceDetectorManager : DallavelComponent, IDeviceDetectorManager{
 	/// <summary>
 	/// Initialization of the BLE part, called at creation, and in case of dongle plugin
 	/// </summary>
-	public async void InitializeBle() {
+	public async Task InitializeBle() {
 
 	    bool hasBluegigaDongle = BluegigaWorker.HasBluegigaDongle();
 	    bool hasWindowsBle = false;

@@ -219,7 +219,9 @@ public class DeviceUsb : Device, IDeviceUsb {
 	    if (!IsConnected) return;
         try{
             // Restarting the one-shot timer on each chunk gives a partial message
-            // DataReceiveTimeoutDelay ms to get its CR before the buffer is dropped.
+            // DataReceiveTimeoutDelay ms to get its CR before the buffer is dropped; Start alone
+            // would not restart a running timer.
+            _dataReceivedTimer.Stop();
             _dataReceivedTimer.Start();
             _data += _comPort.ReadExisting();
             // A reply is complete once a CR appears; the whole buffer, CR included, is passed on

@@ -25,6 +25,8 @@ namespace TlcConnector
             Name = $"{Name}{Device?.DevicePath}";
             if (Device == null)
             {
+                // Not built, so nothing for the finalizer to terminate.
+                GC.SuppressFinalize(this);
                 throw new ArgumentNullException();
             }
 

@@ -30,7 +30,8 @@
 // GATT of a gauge (handles): 1 TLC service (ServiceUuid) to 6: 2 RX declaration, 3 RX value (write:
 // the command goes to the gauge's TlcGauge, its reply is notified on TX in 20-byte pieces), 4 TX
 // declaration, 5 TX value (notify), 6 TX client configuration 2902; 7 battery service 180F to 10:
-// 8 declaration, 9 battery level 2A19 (read, notify on a BatteryPercent change), 10 its 2902.
+// 8 declaration, 9 battery level 2A19 (read, notify on a BatteryPercent change), 10 its 2902
+// (not listed by service discovery with BatteryService=0).
 // Raising the gauge file's Press notifies its value on TX unasked; Link=0 (or a removed file) drops
 // the link with event disconnected (reason 0x0208, supervision timeout). A connected gauge does not
 // advertise.
@@ -302,7 +303,7 @@ namespace StandIn.Devices
             {
                 foreach (var group in new[] { Tuple.Create(TlcService, TxConfiguration, Uuid128(link.Service)), Tuple.Create(BatteryService, LastHandle, BatteryServiceUuid) })
                 {
-                    if (group.Item1 >= start && group.Item1 <= end)
+                    if (group.Item1 >= start && group.Item1 <= end && (group.Item1 != BatteryService || link.HasBatteryService))
                     {
                         Send(true, 4, 0x02, new Writer().U8(connection).U16(group.Item1).U16(group.Item2).Array(group.Item3));
                         result = Success;
@@ -564,6 +565,7 @@ namespace StandIn.Devices
                 Tx = peripheral.TxUuid;
                 Rssi = peripheral.Rssi;
                 BatteryPercent = peripheral.BatteryPercent;
+                HasBatteryService = peripheral.BatteryService;
                 Gauge = new TlcGauge(peripheral.File);
             }
 
@@ -584,6 +586,8 @@ namespace StandIn.Devices
             public short Rssi { get; set; }
 
             public int BatteryPercent { get; set; }
+
+            public bool HasBatteryService { get; }
 
             public bool TxNotify { get; set; }
 

@@ -2,7 +2,8 @@
 // the pseudo-terminal behind a COMn port, e.g.
 //   socat pty,raw,echo=0,link=COM7 EXEC:"mono TlcUsbGauge.exe standin/gauges/COM7"
 // Commands end with CR, as DeviceUsb sends them; the gauge file (see TlcGauge.cs) says what it
-// answers and measures, and raising its Press sends the value unasked.
+// answers and measures, and raising its Press sends the value unasked. With SendPause=n in the
+// file, the gauge sends its replies a byte at a time, n ms apart.
 using System;
 using System.IO;
 using System.Text;
@@ -24,7 +25,7 @@ namespace StandIn.Devices
             Stream output = Console.OpenStandardOutput();
             using (var gauge = new TlcGauge(args[0]))
             {
-                gauge.Spontaneous += value => Send(output, value);
+                gauge.Spontaneous += value => Send(output, value, gauge);
                 var command = new StringBuilder();
                 int b;
                 while ((b = input.ReadByte()) >= 0)
@@ -36,7 +37,7 @@ namespace StandIn.Devices
                             string reply = gauge.Answer(command.ToString());
                             if (reply != null)
                             {
-                                Send(output, reply);
+                                Send(output, reply, gauge);
                             }
                             command.Clear();
                         }
@@ -50,13 +51,18 @@ namespace StandIn.Devices
             return 0;
         }
 
-        private static void Send(Stream output, string text)
+        private static void Send(Stream output, string text, TlcGauge gauge)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
+            int.TryParse(gauge.Get("SendPause", "0"), out int pause);
             lock (WriteLock)
             {
-                output.Write(bytes, 0, bytes.Length);
-                output.Flush();
+                for (int i = 0; i < bytes.Length; i += pause > 0 ? 1 : bytes.Length)
+                {
+                    output.Write(bytes, i, pause > 0 ? 1 : bytes.Length);
+                    output.Flush();
+                    System.Threading.Thread.Sleep(pause);
+                }
             }
         }
     }
