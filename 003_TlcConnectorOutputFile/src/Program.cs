@@ -42,8 +42,9 @@ namespace TlcConnector.OutputFile {
 
             try {
                 lock (fileName) {
-                    // Creating an existing directory is a no-op, so repeated runs are allowed.
-                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                    // Creating an existing directory is a no-op, so repeated runs are allowed; a bare
+                    // file name is in the current directory.
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
                     File.AppendAllText(fileName, s);
                 }
 
