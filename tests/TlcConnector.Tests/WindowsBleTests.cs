@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using NLog;
-using NLog.Targets;
 using TlcConnectorApi;
 using Xunit;
 
@@ -101,18 +99,15 @@ namespace TlcConnector.Tests
             {
                 // A dongle port that opens but never answers is enough to be taken for a dongle.
                 var port = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM12 pty,raw,echo=0") { UseShellExecute = false, WorkingDirectory = machine.Folder });
-                var log = new MemoryTarget { Name = "dongle", Layout = "${message}" };
-                LogManager.Configuration.AddRuleForAllLevels(log);
-                LogManager.ReconfigExistingLoggers();
                 TlcConnectorApplication application = null;
                 try
                 {
                     TestMachine.WaitFor(() => File.Exists(Path.Combine(machine.Folder, "COM12")), what: "COM12");
                     machine.WriteFile("wmi/Win32_PnPEntity/dongle", "Caption=Low Energy Dongle (COM12)", "DeviceID=USB\\VID_2458&PID_0001\\1", "Manufacturer=Bluegiga", "ConfigManagerErrorCode=0");
                     application = StartWithRadioOn(machine);
-                    // The dongle's set-up ends when it finds that the dongle does not answer.
-                    TestMachine.WaitFor(() => log.Logs.Any(l => l.Contains("Could not initialize Bluegiga")), 20000, "the dongle set-up");
+                    // The dongle's set-up ends once each of its commands has timed out unanswered.
                     var manager = application.TlcConnector.DeviceDetectorManager;
+                    TestMachine.WaitFor(() => manager.HasBle, 20000, "the dongle set-up");
                     Assert.IsType<DeviceDetectorBleBluegiga>(manager.DeviceDetectorBle);
                     Assert.Single(manager.DeviceDetectors.OfType<DeviceDetectorBle>());
 
@@ -122,7 +117,6 @@ namespace TlcConnector.Tests
                 }
                 finally
                 {
-                    LogManager.Configuration.RemoveTarget(log.Name);
                     application?.Stop();
                     port.Kill();
                     port.WaitForExit();
