@@ -21,9 +21,9 @@ namespace TlcConnector.DataViewer
         {
             if (value is double)
             {
-                // ToString uses the current thread culture. A "." in it is replaced by the binding
+                // Written with the invariant culture, whose "." is replaced by the binding
                 // culture's separator, so 1.5 becomes "1,5" for a comma culture.
-                return (((double)value).ToString()).Replace(".", culture.NumberFormat.NumberDecimalSeparator);
+                return (((double)value).ToString(CultureInfo.InvariantCulture)).Replace(".", culture.NumberFormat.NumberDecimalSeparator);
             }
             throw new NotSupportedException("Value must be Type");
         }

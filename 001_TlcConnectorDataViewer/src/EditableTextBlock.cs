@@ -24,8 +24,8 @@ namespace TlcConnector.DataViewer
         {
             this.Focusable = false;
             // Listens on the main window so clicks outside this control are seen; the main window
-            // must exist when this is constructed. Unloaded removes the handler.
-            Application.Current.MainWindow.PreviewMouseLeftButtonUp += new MouseButtonEventHandler(MainWindow_PreviewMouseLeftButtonUp);
+            // must exist when this is loaded. Each Loaded adds the handler, Unloaded removes it.
+            this.Loaded += (sender, e) => Application.Current.MainWindow.PreviewMouseLeftButtonUp += new MouseButtonEventHandler(MainWindow_PreviewMouseLeftButtonUp);
             this.Unloaded += new RoutedEventHandler(EditableTextBlock_Unloaded);
         }
         #endregion
@@ -105,7 +105,7 @@ namespace TlcConnector.DataViewer
             if (Application.Current.MainWindow != null)
             {
                 // A new delegate for the same method on this instance compares equal, so this
-                // removes the one added in the constructor.
+                // removes the one added on Loaded.
                 Application.Current.MainWindow.PreviewMouseLeftButtonUp -= new MouseButtonEventHandler(MainWindow_PreviewMouseLeftButtonUp);
             }
         }

@@ -30,7 +30,8 @@ namespace TlcConnector.DataViewer {
 
         public FormatEditor() {
             InitializeComponent();
-            InitializeDragDropHandlers();
+            // Added on each Loaded, as Unloaded removes them.
+            Loaded += (sender, e) => InitializeDragDropHandlers();
             Unloaded += CursorPositionParameters_Unloaded;
         }
 

@@ -112,7 +112,7 @@ namespace TlcConnector.DataViewer
 		double _NominalPosition;
 		bool _IsUpperPositionVisible;
 		bool _IsLowerPositionVisible;
-		static Brush _Color;
+		Brush _Color;
 
 		static Brush _colorNormal;
 		static Brush _colorWarning;

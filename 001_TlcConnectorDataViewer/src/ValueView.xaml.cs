@@ -40,9 +40,9 @@ namespace TlcConnector.DataViewer
         {
             // 1) Permet de s' ajouter dans la liste lors de l' affichage des ValuesViews.
             this.Unloaded += ValueView_Unloaded;
-            // Static registry used to notify all views when a shared flag changes. It is removed
-            // on Unloaded.
-            _views.Add(this);
+            // Static registry used to notify all views when a shared flag changes. It is added on
+            // each Loaded and removed on Unloaded.
+            this.Loaded += (sender, e) => _views.Add(this);
 
             InitializeComponent();
 
@@ -161,8 +161,9 @@ namespace TlcConnector.DataViewer
         /// </summary>
         private void RefreshTimer()
         {
-            // Device.IsConnected is only evaluated once the earlier conditions hold.
-            if (IsVisible && IsAutoUpdate && _inAutoUpdate.ContainsKey(Instrument) && _inAutoUpdate[Instrument] && Device.IsConnected)
+            // Device.IsConnected is only evaluated once the earlier conditions hold; a design view
+            // has no Device.
+            if (IsVisible && IsAutoUpdate && _inAutoUpdate.ContainsKey(Instrument) && _inAutoUpdate[Instrument] && Device?.IsConnected == true)
             {
                 UpdateRefreshFrequency();
                 _timer.Start();
