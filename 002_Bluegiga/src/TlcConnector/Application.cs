@@ -222,7 +222,7 @@ namespace TlcConnector
         {
             try
             {
-                StreamWriter streamWriter = new StreamWriter(TerminatingErrorLogFilePath, true);
+                using StreamWriter streamWriter = new StreamWriter(TerminatingErrorLogFilePath, true);
                 streamWriter.AutoFlush = true;
                 /* Write the error to the file */
                 streamWriter.WriteLine(DateTime.Now + " - An unhandled exception occured :");

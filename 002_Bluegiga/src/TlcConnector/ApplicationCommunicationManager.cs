@@ -132,9 +132,9 @@ namespace TlcConnector
             }
             set
             {
-                // Compares with the cached field, not the getter, so setting the same index again
-                // does not restart the output.
-                if (_selectedApplicationCommunicationIndex != value)
+                // Setting the index already shown and cached again does not restart the output;
+                // the cached field alone goes stale when the available outputs change.
+                if (_selectedApplicationCommunicationIndex != value || SelectedApplicationCommunicationIndex != value)
                 {
                     _selectedApplicationCommunicationIndex = value;
                     SetActiveSelectedApplicationCommunication();
@@ -162,8 +162,7 @@ namespace TlcConnector
             if (OutputEnabled)
             {
                 // Serialises writes with the output switch in
-                // SetActiveSelectedApplicationCommunication only if that code takes the same lock;
-                // as shown it does not.
+                // SetActiveSelectedApplicationCommunication, which takes the same lock.
                 lock (ApplicationCommunicationActiveOutput)
                 {
                     ApplicationCommunicationActiveOutput.Reference?.Write(instrument);
@@ -173,11 +172,15 @@ namespace TlcConnector
 
         public void DequeueActiveApplicationCommunicationChangeError()
         {
-            if (_activeApplicationCommunicationChangeErrors.Count > 0)
+            // The switch task fills the queue on another thread, so both take its lock.
+            lock (_activeApplicationCommunicationChangeErrors)
             {
-                // Errors are rethrown one per call, oldest first; an empty queue returns without
-                // doing anything.
-                throw _activeApplicationCommunicationChangeErrors.Dequeue();
+                if (_activeApplicationCommunicationChangeErrors.Count > 0)
+                {
+                    // Errors are rethrown one per call, oldest first; an empty queue returns
+                    // without doing anything.
+                    throw _activeApplicationCommunicationChangeErrors.Dequeue();
+                }
             }
         }
 
@@ -199,17 +202,23 @@ namespace TlcConnector
                         try
                         {
                             // The old output is stopped before the reference moves, so at no time
-                            // are two outputs started at once.
-                            ApplicationCommunicationActiveOutput.Reference?.Stop();
-                            ApplicationCommunicationActiveOutput.Reference = selected;
-                            ApplicationCommunicationActiveOutput.Reference.Start();
+                            // are two outputs started at once; readings wait for the switch under
+                            // the lock of InstrumentValueUpdated.
+                            lock (ApplicationCommunicationActiveOutput)
+                            {
+                                ApplicationCommunicationActiveOutput.Reference?.Stop();
+                                ApplicationCommunicationActiveOutput.Reference = selected;
+                                ApplicationCommunicationActiveOutput.Reference.Start();
+                            }
                             Logger.Info($"Service application communication is now '{selected.Name}'");
                         }
-                        catch (DallavelException ex)
+                        catch (Exception ex)
                         {
-                            // Only DallavelException is queued; any other exception stays inside
-                            // the task and is not reported here.
-                            _activeApplicationCommunicationChangeErrors.Enqueue(ex);
+                            // Any other exception is queued as a DallavelException with its message.
+                            lock (_activeApplicationCommunicationChangeErrors)
+                            {
+                                _activeApplicationCommunicationChangeErrors.Enqueue(ex as DallavelException ?? new DallavelException(ex.Message));
+                            }
                             Logger.Error($"Could not start / stop {ApplicationCommunicationActiveOutput.Reference?.Name}");
                         }
                         finally

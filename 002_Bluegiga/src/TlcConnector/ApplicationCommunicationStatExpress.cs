@@ -114,14 +114,18 @@ namespace TlcConnector
                     index = history.ComPortIndex;
                     DevicesComPortHistory.Remove(history);
                     // Goes through the used ports in rising order and steps past each clash:
-                    // wanting 21 with 21 and 22 used gives 23. The system port names are not
-                    // checked here.
+                    // wanting 21 with 21 and 22 used gives 23.
                     foreach (var deviceComPort in DevicesComPort.OrderBy(dcp => dcp.VirtualCom.PortIndex))
                     {
                         if (index == deviceComPort.VirtualCom.PortIndex)
                         {
                             index++;
                         }
+                    }
+                    // A port the system already has, or one past COM254, gives the next free one.
+                    if (!AvailableComPorts.Contains(index))
+                    {
+                        index = AvailableComPorts.Where(i => i > index).DefaultIfEmpty(AvailableComPorts.First()).First();
                     }
                 }
                 else

@@ -32,7 +32,7 @@ namespace TlcConnector
                 var watcher = new BluetoothLEAdvertisementWatcher();
                     // we're using a busy wait as the UWP runtime in x86 WOW mode can have a very high interop cost
                     // up to 100ms for a single interop
-                    var watcherStoppedEvent = new ManualResetEvent(false);
+                    using var watcherStoppedEvent = new ManualResetEvent(false);
                     bool radioNotAvailable = false;
                     TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs> receivedHandler = (sender, args) => { };
                     TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs> stoppedHandler = (bluetoothLeAdvertisementWatcher, bluetoothLeAdvertisementWatcherStoppedEventArgs) =>

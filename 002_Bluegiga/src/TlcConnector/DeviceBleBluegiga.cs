@@ -393,11 +393,13 @@ namespace TlcConnector
             }
             else
             {
+                // The link is of no use without the service, so it is closed.
                 Logger.Error($"{LogPrefix} Could not find TLC UART service");
                 lock (this)
                 {
                     IsConnecting = false;
                 }
+                Disconnect();
             }
         }
 
@@ -438,7 +440,7 @@ namespace TlcConnector
             }
 
             // Check if TX and TX configuration and RX were found
-            if (_txConfigCharacteristic != null && _txCharacteristic != null)
+            if (_txConfigCharacteristic != null && _txCharacteristic != null && _rxCharacteristic != null)
             {
                 // Subscription finishes when the CCCD write completes, which is handled in
                 // TxConfigCharacteristicOnWriteFinished.
@@ -454,13 +456,14 @@ namespace TlcConnector
             }
             else
             {
-                // This branch runs when TX or its configuration is missing. RX is not checked
-                // here, but IsConnected still requires it.
+                // This branch runs when TX, its configuration or RX is missing; the link is of no
+                // use then, so it is closed.
                 Logger.Error($"{LogPrefix} Could not find RX characteristic");
                 lock (this)
                 {
                     IsConnecting = false;
                 }
+                Disconnect();
             }
         }
 

@@ -118,6 +118,8 @@ public class DeviceDetectorManager : DallavelComponent, IDeviceDetectorManager{
 	public void Stop() {
 		_watcher.Stop();
 		_watcher.EventArrived -= OnDeviceChanged;
+		// Start makes a new watcher.
+		_watcher.Dispose();
 	    // BLE detectors are removed on stop so their devices are uninstalled and the dongle is
 	    // closed.
 	    if (DeviceDetectorBle is DeviceDetectorBleBluegiga) {
@@ -303,6 +305,8 @@ public class DeviceDetectorManager : DallavelComponent, IDeviceDetectorManager{
 	    }
 	    catch {
 	    }
+	    // The dongle outlives its detector, which no longer takes its advertisements.
+	    BluegigaWorker.Instance.BleEventGapScanResponse -= ((DeviceDetectorBleBluegiga)DeviceDetectorBle).GapScanResponseEvent;
 	    DeviceDetectors.Remove(DeviceDetectorBle);
 	    var bluegigas = TlcConnector.Devices.Where(d => d is DeviceBleBluegiga).ToList();
 	    foreach (var d in bluegigas) {

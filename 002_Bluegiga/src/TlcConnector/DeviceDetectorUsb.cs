@@ -36,6 +36,7 @@ namespace TlcConnector
             _watcher = new ManagementEventWatcher(query);
             _watcher.EventArrived += OnDeviceChanged;
             _watcher.Start();
+            IsRunning = true;
 
             CheckPorts();
         }
@@ -44,6 +45,9 @@ namespace TlcConnector
         {
             _watcher.Stop();
             _watcher.EventArrived -= OnDeviceChanged;
+            // Start makes a new watcher.
+            _watcher.Dispose();
+            IsRunning = false;
         }
 
         public override bool IsAutoStartEnabled => true;

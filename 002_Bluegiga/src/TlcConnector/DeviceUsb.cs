@@ -173,6 +173,9 @@ public class DeviceUsb : Device, IDeviceUsb {
             // Discards bytes buffered before the connection so that stale data is not taken as a
             // response.
             _comPort.DiscardInBuffer();
+            // A port that closed underneath kept its handlers, which are not added twice.
+            _comPort.DataReceived -= ComPortOnDataReceived;
+            _comPort.ErrorReceived -= ComPortOnErrorReceived;
             _comPort.DataReceived += ComPortOnDataReceived;
             _comPort.ErrorReceived += ComPortOnErrorReceived;
             IsConnected = true;
@@ -218,19 +221,22 @@ public class DeviceUsb : Device, IDeviceUsb {
 	private void ComPortOnDataReceived(object sender, SerialDataReceivedEventArgs serialDataReceivedEventArgs){
 	    if (!IsConnected) return;
         try{
-            // Restarting the one-shot timer on each chunk gives a partial message
-            // DataReceiveTimeoutDelay ms to get its CR before the buffer is dropped; Start alone
-            // would not restart a running timer.
-            _dataReceivedTimer.Stop();
-            _dataReceivedTimer.Start();
-            _data += _comPort.ReadExisting();
-            // A reply is complete once a CR appears; the whole buffer, CR included, is passed on
-            // and then cleared.
-            if (_data.Contains("\r")) {
-                Logger.Trace($"{LogPrefix} Received '{_data}'");
+            // The timer clears the buffer on its own thread, so both take the timer's lock.
+            lock (_dataReceivedTimer) {
+                // Restarting the one-shot timer on each chunk gives a partial message
+                // DataReceiveTimeoutDelay ms to get its CR before the buffer is dropped; Start
+                // alone would not restart a running timer.
                 _dataReceivedTimer.Stop();
-                DataReceived(_data);
-                _data = "";
+                _dataReceivedTimer.Start();
+                _data += _comPort.ReadExisting();
+                // A reply is complete once a CR appears; the whole buffer, CR included, is passed
+                // on and then cleared.
+                if (_data.Contains("\r")) {
+                    Logger.Trace($"{LogPrefix} Received '{_data}'");
+                    _dataReceivedTimer.Stop();
+                    DataReceived(_data);
+                    _data = "";
+                }
             }
         }
         catch{
@@ -242,7 +248,9 @@ public class DeviceUsb : Device, IDeviceUsb {
         Logger.Trace($"{LogPrefix} Received '{_data}', no CR detected, ignoring");
 	    // Discards a fragment that never got its CR, so the next reply does not start with stale
 	    // bytes.
-	    _data = "";
+	    lock (_dataReceivedTimer) {
+	        _data = "";
+	    }
 	}
 
     private void ComPortOnErrorReceived(object sender, SerialErrorReceivedEventArgs e) {

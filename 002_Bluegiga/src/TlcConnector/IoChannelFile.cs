@@ -77,7 +77,7 @@ namespace TlcConnector
                 {
                     // Double quotes in the data are escaped so the writer receives it as typed;
                     // the file path is quoted because it may contain spaces.
-                    Process.Start(FileWriterPath, $"\"{FilePath}\" {data.Replace("\"", "\\\"")}");
+                    Process.Start(FileWriterPath, $"\"{FilePath}\" {data.Replace("\"", "\\\"")}")?.Dispose();
                 }
                 else
                 {

@@ -28,7 +28,7 @@ namespace TlcConnector
                 // it to exit, and its exit code is not read, so result stays 0.
                 if (System.Environment.UserInteractive)
                 {
-                    Process process = new Process
+                    using Process process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {

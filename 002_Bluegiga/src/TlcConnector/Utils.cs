@@ -164,10 +164,11 @@ namespace TlcConnector
         /// <returns>OS build number</returns>
         public static ulong OsVersionBuild()
         {
-            var query = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            using var query = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+            using var results = query.Get();
             // FirstOrDefault returns null when WMI yields no row, which then throws
             // NullReferenceException; a non-numeric BuildNumber makes Parse throw.
-            return ulong.Parse(query.Get().Cast<ManagementObject>().FirstOrDefault().Properties["BuildNumber"].Value.ToString());
+            return ulong.Parse(results.Cast<ManagementObject>().FirstOrDefault().Properties["BuildNumber"].Value.ToString());
         }
     }
 }

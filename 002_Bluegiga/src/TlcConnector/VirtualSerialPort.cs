@@ -58,7 +58,16 @@ namespace TlcConnector
             // The handler is attached before Open so data arriving right after opening raises the
             // event.
             _serialCom.DataReceived += ApplicationDataReceived;
-            _serialCom.Open();
+            try
+            {
+                _serialCom.Open();
+            }
+            catch
+            {
+                // No one holds this object yet, so its pair and reserved index are released here.
+                Dispose();
+                throw;
+            }
             SerialPortDataReceivedWatcher.Watch(_serialCom);
             Logger.Debug($"Virtual serial port {_remotePortName} <=> {_privatePortName} has been created");
         }
@@ -103,9 +112,9 @@ namespace TlcConnector
                 }
             }
             //ignore stopped serial connection
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                Logger.Warn($"{_privatePortName} received data could not be handled : {ex.Message}");
             }
         }
 

@@ -184,6 +184,7 @@ namespace Eltima.VirtualSerialPort.Control
                 if (Marshal.GetLastWin32Error() != 122) // ERROR_INSUFFICIENT_BUFFER
                 {
                     Marshal.FreeHGlobal(inBuf);
+                    Marshal.FreeHGlobal(inData);
                     return null;
                 }
                 else
@@ -283,6 +284,7 @@ namespace Eltima.VirtualSerialPort.Control
                 if (Marshal.GetLastWin32Error() != 122) // ERROR_INSUFFICIENT_BUFFER
                 {
                     Marshal.FreeHGlobal(inBuf);
+                    Marshal.FreeHGlobal(inData);
                     return null;
                 }
                 else
@@ -345,7 +347,9 @@ namespace Eltima.VirtualSerialPort.Control
             Marshal.WriteByte(inData, (int)Marshal.OffsetOf(typeof(_VSERIAL_WIRING), "OUT1").ToInt32(), (byte)wr.OUT1);
             Marshal.WriteByte(inData, (int)Marshal.OffsetOf(typeof(_VSERIAL_WIRING), "OUT2").ToInt32(), (byte)wr.OUT2);
 
-            return _SetWiring(new StringBuilder(Port), inData, size);
+            bool result = _SetWiring(new StringBuilder(Port), inData, size);
+            Marshal.FreeHGlobal(inData);
+            return result;
         }
 
         public bool SetAccessList(string Port, List<ProgramAccess> accessList)
@@ -370,7 +374,9 @@ namespace Eltima.VirtualSerialPort.Control
                 Marshal.WriteInt16(inBuffer, (int)(Marshal.SizeOf(typeof(_PROGRAM_ACCESS)) * i) + (int)data.Length, 0);
             }
 
-            return _SetAccessList(new StringBuilder(Port), inBuffer, size);
+            bool result = _SetAccessList(new StringBuilder(Port), inBuffer, size);
+            Marshal.FreeHGlobal(inBuffer);
+            return result;
         }
 
         /// <summary>
