@@ -123,9 +123,10 @@ namespace TlcConnector
                         }
                     }
                     // A port the system already has, or one past COM254, gives the next free one.
-                    if (!AvailableComPorts.Contains(index))
+                    var freePorts = AvailableComPorts.ToList();
+                    if (!freePorts.Contains(index))
                     {
-                        index = AvailableComPorts.Where(i => i > index).DefaultIfEmpty(AvailableComPorts.First()).First();
+                        index = freePorts.Where(i => i > index).DefaultIfEmpty(freePorts.First()).First();
                     }
                 }
                 else

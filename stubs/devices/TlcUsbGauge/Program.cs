@@ -55,11 +55,12 @@ namespace StandIn.Devices
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
             int.TryParse(gauge.Get("SendPause", "0"), out int pause);
+            int step = pause > 0 ? 1 : bytes.Length;
             lock (WriteLock)
             {
-                for (int i = 0; i < bytes.Length; i += pause > 0 ? 1 : bytes.Length)
+                for (int i = 0; i < bytes.Length; i += step)
                 {
-                    output.Write(bytes, i, pause > 0 ? 1 : bytes.Length);
+                    output.Write(bytes, i, step);
                     output.Flush();
                     System.Threading.Thread.Sleep(pause);
                 }
